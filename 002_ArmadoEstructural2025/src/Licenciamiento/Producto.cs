@@ -1,0 +1,10 @@
+namespace Licenciamiento;
+
+/// <summary>
+/// Licensed product tiers.
+/// </summary>
+internal enum Producto
+{
+    Basico,
+    Pro
+}
