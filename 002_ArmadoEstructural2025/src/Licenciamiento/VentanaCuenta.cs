@@ -110,7 +110,7 @@ namespace Licenciamiento
 
                 // On success without a server message, a green confirmation is shown. A message
                 // from the server is shown in grey.
-                if (resultado.Tipo == TipoResultado.Autorizada)
+                if (resultado.Tipo == TipoResultado.Valida)
                 {
                     Dibujar(resultado.Mensaje ?? "Licencia verificada correctamente.",
                             resultado.Mensaje == null ? VentanaBase.Verde : VentanaBase.Gris);

@@ -133,7 +133,7 @@ namespace Licenciamiento
             entrar.IsEnabled = true;
             entrar.Content = "Iniciar sesión";
 
-            if (resultado.Tipo == TipoResultado.Autorizada)
+            if (resultado.Tipo == TipoResultado.Valida)
             {
                 // Setting DialogResult closes the modal window and makes ShowDialog return true.
                 DialogResult = true;

@@ -19,7 +19,7 @@ namespace Licenciamiento
         {
             string titulo;
             // Any type other than SinConexion or Rechazada gets the generic title, including
-            // Autorizada if one is passed in.
+            // Valida if one is passed in.
             if (resultado.Tipo == TipoResultado.SinConexion)
             {
                 titulo = "Sin conexión";
