@@ -34,33 +34,71 @@ internal static class Fixtures
     internal static RebarHookType HookType(Document doc, string name, double degrees) =>
         doc.Add(new RebarHookType { Name = name, Style = RebarStyle.StirrupTie, HookAngle = degrees * Math.PI / 180 });
 
-    /// <summary>
-    /// A box from its min corner: lx along ax, ly along ay (horizontal units), lz up. Twelve shared
-    /// edges, six planar faces with outward normals.
-    /// </summary>
+    /// <summary>A polyhedron from its faces: outward normal and loops of corner points (the first loop
+    /// outer); faces that meet share one edge object.</summary>
+    internal static Solid Polyhedron(params (XYZ normal, XYZ[][] loops)[] faces)
+    {
+        var edges = new Dictionary<string, Edge>();
+        string Key(XYZ p) => $"{Math.Round(p.X, 6)},{Math.Round(p.Y, 6)},{Math.Round(p.Z, 6)}";
+        Edge E(XYZ a, XYZ b)
+        {
+            string ka = Key(a), kb = Key(b);
+            string key = string.CompareOrdinal(ka, kb) < 0 ? ka + "|" + kb : kb + "|" + ka;
+            if (!edges.TryGetValue(key, out Edge edge))
+                edges[key] = edge = new Edge(Line.CreateBound(a, b));
+            return edge;
+        }
+        return new Solid(faces.Select(f => (Face)new PlanarFace(f.normal,
+            f.loops.Select(l => l.Select((p, i) => E(p, l[(i + 1) % l.Length])).ToArray()))).ToList());
+    }
+
+    /// <summary>A box from its min corner: lx along ax, ly along ay (horizontal units), lz up.</summary>
     internal static Solid Box(XYZ corner, XYZ ax, XYZ ay, double lx, double ly, double lz)
     {
         XYZ V(int i, int j, int k) => corner + ax * (i * lx) + ay * (j * ly) + XYZ.BasisZ * (k * lz);
-        var edges = new Dictionary<string, Edge>();
-        Edge E(int a, int b)
+        (XYZ, XYZ[][]) Face(XYZ normal, params XYZ[] corners) => (normal, new[] { corners });
+        return Polyhedron(
+            Face(-XYZ.BasisZ, V(0, 0, 0), V(1, 0, 0), V(1, 1, 0), V(0, 1, 0)),
+            Face(XYZ.BasisZ, V(0, 0, 1), V(0, 1, 1), V(1, 1, 1), V(1, 0, 1)),
+            Face(-ay, V(0, 0, 0), V(0, 0, 1), V(1, 0, 1), V(1, 0, 0)),
+            Face(ay, V(0, 1, 0), V(1, 1, 0), V(1, 1, 1), V(0, 1, 1)),
+            Face(-ax, V(0, 0, 0), V(0, 1, 0), V(0, 1, 1), V(0, 0, 1)),
+            Face(ax, V(1, 0, 0), V(1, 0, 1), V(1, 1, 1), V(1, 1, 0)));
+    }
+
+    /// <summary>
+    /// A straight wall along +X from the origin, thickness along +Y, with a rectangular hole through it
+    /// from (x0, z0) to (x1, z1); all in mm.
+    /// </summary>
+    internal static Solid WallWithHole(double length, double thickness, double height, double x0, double x1, double z0, double z1)
+    {
+        XYZ[] Rect(double y, double a0, double a1, double b0, double b1) =>
+            new[] { P(a0, y, b0), P(a1, y, b0), P(a1, y, b1), P(a0, y, b1) };
+        XYZ[] Across(Func<double, XYZ> at0, Func<double, XYZ> at1) => new[] { at0(0), at1(0), at1(thickness), at0(thickness) };
+        return Polyhedron(
+            (-XYZ.BasisY, new[] { Rect(0, 0, length, 0, height), Rect(0, x0, x1, z0, z1) }),
+            (XYZ.BasisY, new[] { Rect(thickness, 0, length, 0, height), Rect(thickness, x0, x1, z0, z1) }),
+            (-XYZ.BasisZ, new[] { Across(y => P(0, y, 0), y => P(length, y, 0)) }),
+            (XYZ.BasisZ, new[] { Across(y => P(0, y, height), y => P(length, y, height)) }),
+            (-XYZ.BasisX, new[] { Across(y => P(0, y, 0), y => P(0, y, height)) }),
+            (XYZ.BasisX, new[] { Across(y => P(length, y, 0), y => P(length, y, height)) }),
+            (XYZ.BasisZ, new[] { Across(y => P(x0, y, z0), y => P(x1, y, z0)) }),
+            (-XYZ.BasisZ, new[] { Across(y => P(x0, y, z1), y => P(x1, y, z1)) }),
+            (XYZ.BasisX, new[] { Across(y => P(x0, y, z0), y => P(x0, y, z1)) }),
+            (-XYZ.BasisX, new[] { Across(y => P(x1, y, z0), y => P(x1, y, z1)) }));
+    }
+
+    /// <summary>A basic structural wall along +X from (0, 0, 0), its location line on the axis of its thickness.</summary>
+    internal static Wall Wall(Document doc, Solid solid, double length, double thickness)
+    {
+        var type = doc.Add(new WallType { Name = "Bloque " + thickness, Kind = WallKind.Basic });
+        var wall = new Wall
         {
-            string key = Math.Min(a, b) + "-" + Math.Max(a, b);
-            if (!edges.TryGetValue(key, out Edge edge))
-                edges[key] = edge = new Edge(Line.CreateBound(V(a >> 2, (a >> 1) & 1, a & 1), V(b >> 2, (b >> 1) & 1, b & 1)));
-            return edge;
-        }
-        // Vertex index = i*4 + j*2 + k.
-        PlanarFace Face(XYZ normal, params int[] v) =>
-            new(normal, new[] { new[] { E(v[0], v[1]), E(v[1], v[2]), E(v[2], v[3]), E(v[3], v[0]) } });
-        return new Solid(new Face[]
-        {
-            Face(-XYZ.BasisZ, 0, 4, 6, 2),
-            Face(XYZ.BasisZ, 1, 3, 7, 5),
-            Face(-ay, 0, 1, 5, 4),
-            Face(ay, 2, 6, 7, 3),
-            Face(-ax, 0, 2, 3, 1),
-            Face(ax, 4, 5, 7, 6),
-        });
+            WallType = type,
+            Width = Ft(thickness),
+            Location = new LocationCurve(Line.CreateBound(P(0, thickness / 2, 0), P(length, thickness / 2, 0))),
+        };
+        return Structural(doc, wall, BuiltInCategory.OST_Walls, solid);
     }
 
     /// <summary>A vertical cylinder standing on its bottom centre; each circle is two arcs.</summary>

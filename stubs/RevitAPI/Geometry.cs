@@ -68,6 +68,7 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int index);
         public abstract IList<XYZ> Tessellate();
         public abstract double Length { get; }
+        internal abstract Curve Reversed();
     }
 
     public class Line : Curve
@@ -91,6 +92,7 @@ namespace Autodesk.Revit.DB
         public override XYZ GetEndPoint(int index) => index == 0 ? _start : _end;
         public override IList<XYZ> Tessellate() => new List<XYZ> { _start, _end };
         public override double Length => _start.DistanceTo(_end);
+        internal override Curve Reversed() => new Line(_end, _start);
     }
 
     /// <summary>Circular arc from startAngle to endAngle (radians) in the plane of xAxis and yAxis.</summary>
@@ -119,6 +121,7 @@ namespace Autodesk.Revit.DB
         }
 
         public override double Length => Radius * Math.Abs(_end - _start);
+        internal override Curve Reversed() => new Arc(Center, Radius, _end, _start, _xAxis, _yAxis);
     }
 
     public class CurveLoop : IEnumerable<Curve>
@@ -179,8 +182,29 @@ namespace Autodesk.Revit.DB
 
         public virtual double Area => _area ?? 0;
 
+        /// <summary>The loops as curves laid head to tail, whichever way each edge runs.</summary>
         public IList<CurveLoop> GetEdgesAsCurveLoops() =>
-            EdgeLoops.Cast<EdgeArray>().Select(l => new CurveLoop(l.Items.Select(e => e.AsCurve()))).ToList();
+            EdgeLoops.Cast<EdgeArray>().Select(l => new CurveLoop(Oriented(l))).ToList();
+
+        internal static List<Curve> Oriented(EdgeArray loop)
+        {
+            List<Curve> curves = loop.Items.Select(e => e.AsCurve()).ToList();
+            for (int i = 0; i < curves.Count; i++)
+            {
+                Curve c = curves[i];
+                // The first curve is turned to end where the second one touches it; each next one to
+                // start where the last one ended.
+                bool turn = i == 0
+                    ? curves.Count > 1 && Touches(c.GetEndPoint(0), curves[1]) && !Touches(c.GetEndPoint(1), curves[1])
+                    : c.GetEndPoint(1).DistanceTo(curves[i - 1].GetEndPoint(1)) < c.GetEndPoint(0).DistanceTo(curves[i - 1].GetEndPoint(1));
+                if (turn)
+                    curves[i] = c.Reversed();
+            }
+            return curves;
+        }
+
+        private static bool Touches(XYZ p, Curve c) =>
+            Math.Min(p.DistanceTo(c.GetEndPoint(0)), p.DistanceTo(c.GetEndPoint(1))) < 1e-9;
     }
 
     public class PlanarFace : Face
@@ -209,28 +233,11 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>The end of <paramref name="piece"/> that touches <paramref name="next"/>.</summary>
-        private static XYZ Nearest(IList<XYZ> next, IList<XYZ> piece)
-        {
-            XYZ a = piece[0], b = piece[piece.Count - 1];
-            double da = Math.Min(a.DistanceTo(next[0]), a.DistanceTo(next[next.Count - 1]));
-            double db = Math.Min(b.DistanceTo(next[0]), b.DistanceTo(next[next.Count - 1]));
-            return da < db ? a : b;
-        }
-
         private double LoopArea(EdgeArray loop)
         {
-            // Edges of a loop may run either way: each is turned to start where the last one ended.
-            List<IList<XYZ>> pieces = loop.Items.Select(e => e.Tessellate()).ToList();
             var points = new List<XYZ>();
-            for (int i = 0; i < pieces.Count; i++)
-            {
-                IList<XYZ> p = pieces[i];
-                XYZ joint = i == 0 ? (pieces.Count > 1 ? Nearest(pieces[1], p) : p[p.Count - 1]) : points[points.Count - 1];
-                if (p[0].DistanceTo(joint) < p[p.Count - 1].DistanceTo(joint) == (i == 0))
-                    p = p.Reverse().ToList();
-                points.AddRange(i == 0 ? p : p.Skip(1));
-            }
+            foreach (Curve curve in Oriented(loop))
+                points.AddRange(curve.Tessellate().Skip(points.Count == 0 ? 0 : 1));
             XYZ sum = XYZ.Zero;
             for (int i = 0; i < points.Count; i++)
                 sum += points[i].CrossProduct(points[(i + 1) % points.Count]);
