@@ -1,7 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ArmadoEstructural2025.Licenciamiento;
+using Licenciamiento;
 
 namespace ArmadoEstructural2025.Commands;
 

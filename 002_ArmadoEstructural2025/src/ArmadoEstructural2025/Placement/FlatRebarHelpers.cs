@@ -70,6 +70,41 @@ namespace ArmadoEstructural2025.Placement
         }
 
         /// <summary>
+        /// Places every job in one transaction, one undo step. <paramref name="placeJob"/> places the
+        /// job's bars and returns null, or returns why its host was refused; a job that ends with no
+        /// bar counts as skipped. With several jobs each problem gets its job's label.
+        /// </summary>
+        internal static PlacementResult PlaceJobs<TJob>(Document doc, IList<TJob> jobs, string emptyMessage,
+            string transactionName, Func<TJob, string> label,
+            Func<TJob, Dictionary<long, RebarBarType>, PlacementResult, string> placeJob)
+        {
+            ArgumentNullException.ThrowIfNull(doc);
+            if (jobs is null || jobs.Count == 0)
+                throw new ArgumentException(emptyMessage, nameof(jobs));
+
+            var result = new PlacementResult();
+            RunInTransaction(doc, transactionName, result, () =>
+            {
+                var barTypes = new Dictionary<long, RebarBarType>();
+                foreach (var job in jobs)
+                {
+                    int problemMark = result.Problems.Count;
+                    int elementMark = result.TotalElements;
+                    string refused = placeJob(job, barTypes, result);
+                    if (refused != null)
+                        result.Problems.Add(refused);
+                    if (refused == null && result.TotalElements > elementMark)
+                        result.ColumnsReinforced++;
+                    else
+                        result.ColumnsSkipped++;
+                    if (jobs.Count > 1)
+                        PrefixProblems(result, problemMark, label(job));
+                }
+            });
+            return result;
+        }
+
+        /// <summary>
         /// Only problems added from fromIndex onward get the label. Record Problems.Count before a
         /// step and pass it here, so earlier entries are not labelled twice.
         /// </summary>

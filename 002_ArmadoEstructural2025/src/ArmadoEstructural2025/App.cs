@@ -1,0 +1,98 @@
+using System.Reflection;
+using System.Windows.Media.Imaging;
+using ArmadoEstructural2025.Commands;
+using ArmadoEstructural2025.UI;
+using Autodesk.Revit.UI;
+using Licenciamiento;
+
+namespace ArmadoEstructural2025;
+
+/// <summary>
+/// Puts the full add-in on its own ribbon tab: one button per command and the account button.
+/// </summary>
+public class App : IExternalApplication
+{
+    public Result OnStartup(UIControlledApplication application)
+    {
+        // Its own tab: creating a tab whose name exists fails in whichever add-in starts second.
+        string tab = "Armado Estructural";
+        application.CreateRibbonTab(tab);
+
+        // The first button that fails ends startup as failed, so later panels and the licence
+        // check never run; panels already created stay on the tab.
+        if (!AddButton(application, tab, "Muros de bloques", "WallRebarButton",
+                "Armado\nMuro de bloques", typeof(WallRebarCommand),
+                "Coloca el refuerzo vertical, las filas horizontales, la viga de coronación, los dinteles y los alféizares en muros de bloques.",
+                RibbonIcons.MasonryWallLarge, RibbonIcons.MasonryWallSmall))
+        {
+            return Result.Failed;
+        }
+
+        RibbonPanel cuentaPanel = application.CreateRibbonPanel(tab, "Cuenta");
+        PushButtonData cuentaData = new PushButtonData(
+            "ArmadoEstructuralCuentaButton",
+            "Cuenta",
+            Assembly.GetExecutingAssembly().Location,
+            typeof(CuentaCommand).FullName)
+        {
+            // Este botón siempre está disponible, sin importar qué elementos haya seleccionados.
+            AvailabilityClassName = typeof(CuentaSiempreDisponible).FullName,
+            ToolTip = "Inicia sesión, revisa tu licencia o cierra sesión."
+        };
+        // A failure to draw the account icons is ignored so the account button is still added,
+        // just without images.
+        try
+        {
+            cuentaData.LargeImage = IconoCuenta.Crear(32);
+            cuentaData.Image = IconoCuenta.Crear(16);
+        }
+        catch
+        {
+        }
+
+        cuentaPanel.AddItem(cuentaData);
+
+        // The licence check runs only after every panel exists, so the buttons are on the ribbon
+        // whatever the check decides.
+        Licencia.ComprobarAlIniciar(Producto.Pro);
+
+        return Result.Succeeded;
+    }
+
+    private static bool AddButton(
+        UIControlledApplication application,
+        string tabName,
+        string panelName,
+        string id,
+        string text,
+        System.Type command,
+        string toolTip,
+        System.Func<BitmapSource> largeIcon,
+        System.Func<BitmapSource> smallIcon)
+    {
+        RibbonPanel panel = application.CreateRibbonPanel(tabName, panelName);
+        // Revit finds the command through this assembly's path and the command's full class name.
+        PushButtonData data = new PushButtonData(
+            id,
+            text,
+            Assembly.GetExecutingAssembly().Location,
+            command.FullName);
+
+        // Anything other than a push button cannot take the tooltip and icons, so it is reported
+        // as a failure.
+        if (panel.AddItem(data) is not PushButton button)
+        {
+            return false;
+        }
+
+        button.ToolTip = toolTip;
+        button.LargeImage = largeIcon();
+        button.Image = smallIcon();
+        return true;
+    }
+
+    public Result OnShutdown(UIControlledApplication application)
+    {
+        return Result.Succeeded;
+    }
+}
