@@ -28,6 +28,14 @@ public class App : IExternalApplication
             return Result.Failed;
         }
 
+        if (!AddButton(application, tab, "Muros de hormigón", "ConcreteWallRebarButton",
+                "Armado\nMuro de hormigón", typeof(ConcreteWallRebarCommand),
+                "Coloca los elementos de borde, las mallas del alma, los estribos y las grapas en muros de hormigón y en columnas con forma de muro.",
+                RibbonIcons.ConcreteWallLarge, RibbonIcons.ConcreteWallSmall))
+        {
+            return Result.Failed;
+        }
+
         RibbonPanel cuentaPanel = application.CreateRibbonPanel(tab, "Cuenta");
         PushButtonData cuentaData = new PushButtonData(
             "ArmadoEstructuralCuentaButton",

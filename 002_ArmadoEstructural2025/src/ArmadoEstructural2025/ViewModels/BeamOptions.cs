@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using ArmadoEstructural2025.Services;
 
 namespace ArmadoEstructural2025.ViewModels;
 

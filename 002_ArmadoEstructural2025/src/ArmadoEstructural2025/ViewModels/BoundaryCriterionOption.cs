@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ArmadoEstructural2025.BulkModel.Boundary;
 
 namespace ArmadoEstructural2025.ViewModels;
 

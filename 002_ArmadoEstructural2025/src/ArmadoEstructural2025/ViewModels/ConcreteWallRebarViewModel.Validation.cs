@@ -119,7 +119,7 @@ namespace ArmadoEstructural2025.ViewModels
                 var p = toWall(bars[i]);
                 plan.BarSets.Add(new ConcreteWallBarSet($"Borde {side} · barra {i + 1}", SelectedBarType.TypeId,
                     new[] { new System.Windows.Media.Media3D.Point3D(p.X, p.Y, bottom), new System.Windows.Media.Media3D.Point3D(p.X, p.Y, top) },
-                    new System.Windows.Media.Media3D.Vector3D(1, 0, 0)));
+                    new System.Windows.Media.Media3D.Vector3D(1, 0, 0), 1, 0));
             }
 
             var zones = new List<(string Kind, List<Point> Outline)>();

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using ArmadoEstructural2025.Services;
 
 namespace ArmadoEstructural2025.ViewModels;
 
