@@ -88,6 +88,26 @@ internal static class Fixtures
             (-XYZ.BasisX, new[] { Across(y => P(x1, y, z0), y => P(x1, y, z1)) }));
     }
 
+    /// <summary>A slab from (0, 0, −thickness) to (length, width, 0) with a hole from (x0, y0) to (x1, y1); all in mm.</summary>
+    internal static Solid SlabWithHole(double length, double width, double thickness, double x0, double x1, double y0, double y1)
+    {
+        XYZ[] Rect(double z, double a0, double a1, double b0, double b1) =>
+            new[] { P(a0, b0, z), P(a1, b0, z), P(a1, b1, z), P(a0, b1, z) };
+        XYZ[] Side(XYZ a, XYZ b) => new[] { a, b, b + XYZ.BasisZ * Ft(thickness), a + XYZ.BasisZ * Ft(thickness) };
+        double z = -thickness;
+        return Polyhedron(
+            (-XYZ.BasisZ, new[] { Rect(z, 0, length, 0, width), Rect(z, x0, x1, y0, y1) }),
+            (XYZ.BasisZ, new[] { Rect(0, 0, length, 0, width), Rect(0, x0, x1, y0, y1) }),
+            (-XYZ.BasisY, new[] { Side(P(0, 0, z), P(length, 0, z)) }),
+            (XYZ.BasisY, new[] { Side(P(0, width, z), P(length, width, z)) }),
+            (-XYZ.BasisX, new[] { Side(P(0, 0, z), P(0, width, z)) }),
+            (XYZ.BasisX, new[] { Side(P(length, 0, z), P(length, width, z)) }),
+            (XYZ.BasisY, new[] { Side(P(x0, y0, z), P(x1, y0, z)) }),
+            (-XYZ.BasisY, new[] { Side(P(x0, y1, z), P(x1, y1, z)) }),
+            (XYZ.BasisX, new[] { Side(P(x0, y0, z), P(x0, y1, z)) }),
+            (-XYZ.BasisX, new[] { Side(P(x1, y0, z), P(x1, y1, z)) }));
+    }
+
     /// <summary>A basic structural wall along +X from (0, 0, 0), its location line on the axis of its thickness.</summary>
     internal static Wall Wall(Document doc, Solid solid, double length, double thickness)
     {

@@ -36,6 +36,14 @@ public class App : IExternalApplication
             return Result.Failed;
         }
 
+        if (!AddButton(application, tab, "Losa de cimentación", "SlabRebarButton",
+                "Armado\nLosa de cimentación", typeof(SlabRebarCommand),
+                "Coloca las parrillas inferior y superior en losas de cimentación de cualquier contorno, con huecos y empalmes.",
+                RibbonIcons.SlabLarge, RibbonIcons.SlabSmall))
+        {
+            return Result.Failed;
+        }
+
         RibbonPanel cuentaPanel = application.CreateRibbonPanel(tab, "Cuenta");
         PushButtonData cuentaData = new PushButtonData(
             "ArmadoEstructuralCuentaButton",

@@ -23,11 +23,11 @@ namespace ArmadoEstructural2025.Commands
         protected abstract FloorSlabKind Kind { get; }
 
         private string KindName =>
-            Kind == FloorSlabKind.SpanSingle ? "losa maciza en una dirección"
+            Kind == FloorSlabKind.OneWay ? "losa maciza en una dirección"
                                              : "losa maciza en dos direcciones";
 
         private string KindPlural =>
-            Kind == FloorSlabKind.SpanSingle ? "losas macizas en una dirección"
+            Kind == FloorSlabKind.OneWay ? "losas macizas en una dirección"
                                              : "losas macizas en dos direcciones";
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)

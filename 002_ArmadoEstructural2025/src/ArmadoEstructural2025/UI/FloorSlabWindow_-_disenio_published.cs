@@ -728,7 +728,7 @@ namespace ArmadoEstructural2025.UI
             // Spacing is shown only when there is more than one bar position, since one bar has no
             // spacing.
             string spacing = layout.PositionCount > 1 ? " @ " + _vm.FormatLength(layout.SpacingMm) : string.Empty;
-            string special = layout.Mode == FloorTopMode.Bastones ? " (bastones)"
+            string special = layout.Mode == FloorTopMode.SupportBars ? " (bastones)"
                 : (layout.Mode == FloorTopMode.Distribution ? " (repartición)"
                 : (layout.BentUpLines > 0 ? " (camellas)" : string.Empty));
             return sense + " " + type + spacing + special;

@@ -285,7 +285,7 @@ public partial class SlabWindow : Window
 
         // Hormigón: secciones contiguas del cuerpo de la losa en la línea de corte (puede ser más
         // de un fragmento), con los huecos como espacio libre.
-        var concreteSpans = SlabScan.InsideIntervals(SlabScan.BuildEdges(outline, across: !transverse, true), cut);
+        var concreteSpans = SlabScan.InsideIntervals(SlabScan.BuildEdges(outline, alongX: !transverse, true), cut);
         foreach (var span2 in concreteSpans)
         {
             var rect = new System.Windows.Rect(ax(span2.Start), yTop, (span2.End - span2.Start) * sh, minSv);
@@ -299,7 +299,7 @@ public partial class SlabWindow : Window
         {
             // The concrete spans always treat openings as gaps. The cover spans do so only when
             // CutAtOpenings is set.
-            var coverSpans = SlabScan.Spans(SlabScan.BuildEdges(outline, across: !transverse, _vm.CutAtOpenings), cut,
+            var coverSpans = SlabScan.Spans(SlabScan.BuildEdges(outline, alongX: !transverse, _vm.CutAtOpenings), cut,
                 _vm.SideCover, _vm.OpeningCover);
             foreach (var coverSpan in coverSpans)
             {

@@ -73,7 +73,7 @@ public partial class FloorSlabRebarViewModel : ObservableObject
 	private void UpdateOptionLabels()
 	{
 		List<(RebarOption Option, string Text)> labeled = BarTypes
-			.Select(option => (option, text: option.FormattedDiameter(SelectedDiameterFormat)))
+			.Select(option => (option, text: SelectedDiameterFormat.FormatDiameter(option.Diameter, option.RevitName)))
 			.ToList();
 		foreach (IGrouping<string, (RebarOption Option, string Text)> group in labeled.GroupBy(item => item.Text))
 		{

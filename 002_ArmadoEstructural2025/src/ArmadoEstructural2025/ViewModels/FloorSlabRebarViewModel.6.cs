@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using ArmadoEstructural2025.Models;
 using ArmadoEstructural2025.Placement;
 
 namespace ArmadoEstructural2025.ViewModels;
@@ -218,7 +217,7 @@ public partial class FloorSlabRebarViewModel : ObservableObject
                 else if (HasCornerBars)
                 {
                     IReadOnlyList<FloorCorner> corners = ReferenceCorners;
-                    string faces = CornerMode.Mode == FloorCornerMode.Both ? "superior e inferior" : "superior";
+                    string faces = CornerMode.Mode == FloorCornerMode.TopAndBottom ? "superior e inferior" : "superior";
                     if (corners.Count == 0)
                     {
                         lines.Add("✘ Refuerzo de esquina (§8.7.3): no se encontraron esquinas exteriores convexas alineadas con X/Y o las barras no caben; no se colocó.");

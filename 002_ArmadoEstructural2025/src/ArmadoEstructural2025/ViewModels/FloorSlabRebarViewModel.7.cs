@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using ArmadoEstructural2025.Placement;
-using ArmadoEstructural2025.Services;
 
 namespace ArmadoEstructural2025.ViewModels;
 
@@ -29,7 +28,7 @@ public partial class FloorSlabRebarViewModel : ObservableObject
         sb.AppendLine($"Forma: {ShapeText}");
         sb.AppendLine(SupportsText);
         sb.AppendLine(SpansText);
-        sb.AppendLine($"{PrimaryLabel}: barras en {(PrimaryDirection == Placement.FootingBarDirection.AlongLength ? "X" : "Y")}");
+        sb.AppendLine($"{PrimaryLabel}: barras en {(PrimaryDirection == Placement.FootingBarDirection.AlongX ? "X" : "Y")}");
         sb.AppendLine($"Materiales: f'c = {ConcreteStrengthText} {StressSymbol}, fy = {SteelYieldText} {StressSymbol}");
         sb.AppendLine($"Recubrimientos: inferior {FormatLengthWithUnit(BottomCover)}, superior {FormatLengthWithUnit(TopCover)}, " +
                       $"lateral {FormatLengthWithUnit(SideCover)}");
@@ -266,12 +265,12 @@ public partial class FloorSlabRebarViewModel : ObservableObject
             // El método de detallado: el guardado manda; si no lo hay, se infiere de cómo quedaron las barras.
             var detailing = FloorDetailingOption.All.FirstOrDefault(o => o.Key == config.DetailingMethod);
             // Inference only happens when the file holds no known detailing key. A saved bottom
-            // bar with the "camellas" shape suggests BenchmarkBarTypes; otherwise CapitalBarsMin
+            // bar with the "camellas" shape suggests Traditional; otherwise Modern
             // is used. With no bars and no key, the method is left unchanged.
             if (detailing == null && config.Bars != null)
             {
                 detailing = FloorDetailingOption.Get(config.Bars.Any(b => b.Mat != "top" && b.Shape == "camellas")
-                    ? FloorDetailingMethod.BenchmarkBarTypes : FloorDetailingMethod.CapitalBarsMin);
+                    ? FloorDetailingMethod.Traditional : FloorDetailingMethod.Modern);
             }
 
             if (detailing != null)

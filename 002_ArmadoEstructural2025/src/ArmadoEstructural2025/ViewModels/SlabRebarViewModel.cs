@@ -185,7 +185,7 @@ namespace ArmadoEstructural2025.ViewModels
             : $"Se armarán {SlabCount} losas. La vista previa muestra la primera; cada losa usa su propio "
               + "contorno y huecos (el número de barras y los conjuntos se recalculan con la configuración indicada).";
 
-        /// <summary>Slab outline of the reference slab (perimeter + openings), Revit internal coordinates.</summary>
+        /// <summary>Slab outline of the reference slab (perimeter + openings), in local millimetres.</summary>
         public SlabOutline Outline => _outline;
 
         public double Length => _length;
