@@ -44,6 +44,22 @@ public class App : IExternalApplication
             return Result.Failed;
         }
 
+        if (!AddButton(application, tab, "Losas", "OneWaySlabRebarButton",
+                "Losa en\nuna dirección", typeof(OneWaySlabRebarCommand),
+                "Arma losas macizas en una dirección apoyadas en vigas o muros: barras principales, repartición, bastones y empalmes.",
+                RibbonIcons.OneWaySlabLarge, RibbonIcons.OneWaySlabSmall))
+        {
+            return Result.Failed;
+        }
+
+        if (!AddButton(application, tab, "Losas en dos direcciones", "TwoWaySlabRebarButton",
+                "Losa en\ndos direcciones", typeof(TwoWaySlabRebarCommand),
+                "Arma losas macizas en dos direcciones apoyadas en vigas o muros: parrillas, bastones, esquinas y empalmes.",
+                RibbonIcons.TwoWaySlabLarge, RibbonIcons.TwoWaySlabSmall))
+        {
+            return Result.Failed;
+        }
+
         RibbonPanel cuentaPanel = application.CreateRibbonPanel(tab, "Cuenta");
         PushButtonData cuentaData = new PushButtonData(
             "ArmadoEstructuralCuentaButton",
