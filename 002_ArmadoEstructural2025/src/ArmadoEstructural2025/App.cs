@@ -36,6 +36,14 @@ public class App : IExternalApplication
             return Result.Failed;
         }
 
+        if (!AddButton(application, tab, "Zapatas", "FootingRebarButton",
+                "Armado\nZapata", typeof(FootingRebarCommand),
+                "Coloca las parrillas inferior y, opcionalmente, superior con sus patas en zapatas aisladas y corridas.",
+                RibbonIcons.FootingLarge, RibbonIcons.FootingSmall))
+        {
+            return Result.Failed;
+        }
+
         if (!AddButton(application, tab, "Losa de cimentación", "SlabRebarButton",
                 "Armado\nLosa de cimentación", typeof(SlabRebarCommand),
                 "Coloca las parrillas inferior y superior en losas de cimentación de cualquier contorno, con huecos y empalmes.",
@@ -44,7 +52,7 @@ public class App : IExternalApplication
             return Result.Failed;
         }
 
-        if (!AddButton(application, tab, "Losas", "OneWaySlabRebarButton",
+        if (!AddButton(application, tab, "Losas en una dirección", "OneWaySlabRebarButton",
                 "Losa en\nuna dirección", typeof(OneWaySlabRebarCommand),
                 "Arma losas macizas en una dirección apoyadas en vigas o muros: barras principales, repartición, bastones y empalmes.",
                 RibbonIcons.OneWaySlabLarge, RibbonIcons.OneWaySlabSmall))

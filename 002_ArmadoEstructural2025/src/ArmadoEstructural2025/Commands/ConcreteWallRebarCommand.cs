@@ -314,7 +314,7 @@ public class ConcreteWallRebarCommand : IExternalCommand
         return $"Muro básico : {typeName}  (Id {host.Id.Value})";
     }
 
-    private static List<RebarOption> ReadBarTypes(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(RebarBarType)).Cast<RebarBarType>()
+    internal static List<RebarOption> ReadBarTypes(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(RebarBarType)).Cast<RebarBarType>()
             .Select(t => new RebarOption(t.Name,
                 UnitUtils.ConvertFromInternalUnits(t.BarNominalDiameter, UnitTypeId.Millimeters),
                 t.Id.Value,
@@ -357,7 +357,7 @@ public class ConcreteWallRebarCommand : IExternalCommand
     }
 
     /// <summary>Resistencia del concreto del muro o del material estructural de su tipo.</summary>
-    private static double? ReadConcreteStrength(Document doc, Element host)
+    internal static double? ReadConcreteStrength(Document doc, Element host)
     {
         try
         {
