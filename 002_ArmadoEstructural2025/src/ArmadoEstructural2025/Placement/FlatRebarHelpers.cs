@@ -105,6 +105,39 @@ namespace ArmadoEstructural2025.Placement
         }
 
         /// <summary>
+        /// Places one bar set of a plan: looks its bar type up (a missing one is a problem),
+        /// creates its first bar with <paramref name="create"/>, counts it as a longitudinal set
+        /// or a stirrup set and lays it out along <paramref name="distribution"/>.
+        /// </summary>
+        internal static void PlaceSet(Document doc, string description, long barTypeId,
+            Dictionary<long, RebarBarType> barTypes, PlacementResult result, Func<RebarBarType, string, Rebar> create,
+            XYZ distribution, int count, double spacingMm, bool longitudinal = true)
+        {
+            string label = string.IsNullOrWhiteSpace(description) ? "Conjunto de barras" : description;
+            RebarBarType barType = GetBarType(doc, barTypeId, barTypes);
+            if (barType == null)
+            {
+                result.Problems.Add($"{label}: no se encontró en el modelo el tipo de barra elegido.");
+                return;
+            }
+            Rebar rebar = create(barType, label);
+            if (rebar == null)
+            {
+                return;
+            }
+            if (longitudinal)
+            {
+                result.LongitudinalBars++;
+            }
+            else
+            {
+                result.StirrupSets++;
+            }
+            result.CreatedIds.Add(rebar.Id);
+            ApplyLayout(rebar, distribution, count, spacingMm, label, result);
+        }
+
+        /// <summary>
         /// Only problems added from fromIndex onward get the label. Record Problems.Count before a
         /// step and pass it here, so earlier entries are not labelled twice.
         /// </summary>

@@ -32,14 +32,6 @@ public static class FootingRebarPlacer
     private static void PlaceBarSet(Document doc, Element footing, FootingBarSet set, FootingGeometry g,
         Dictionary<long, RebarBarType> barTypes, PlacementResult result)
     {
-        var label = string.IsNullOrWhiteSpace(set.Description) ? "Conjunto de barras" : set.Description;
-        var barType = FlatRebarHelpers.GetBarType(doc, set.BarTypeId, barTypes);
-        if (barType is null)
-        {
-            result.Problems.Add($"{label}: no se encontró en el modelo el tipo de barra elegido.");
-            return;
-        }
-
         // The plan measures from the min corner of the bottom face; the geometry's origin is the
         // centre of that face. Bars along X run along L and repeat across B, and the reverse.
         XYZ corner = g.Origin - g.AxisLong * (g.LengthLong / 2) - g.AxisShort * (g.LengthShort / 2);
@@ -49,13 +41,10 @@ public static class FootingRebarPlacer
         Func<double, double, XYZ> local = (a, z) =>
             corner + along * FlatRebarHelpers.Mm(a) + distribution * FlatRebarHelpers.Mm(set.FirstPositionMm) + XYZ.BasisZ * FlatRebarHelpers.Mm(z);
         // Bottom mat legs go up, top mat legs go down.
-        var rebar = FlatRebarHelpers.CreateBarWithLegs(doc, footing, barType, local, set.BarStartMm, set.BarEndMm,
-            set.ElevationMm, set.StartLegMm, set.EndLegMm, set.Mat == FootingMat.Bottom ? +1 : -1,
-            distribution, label, result);
-        if (rebar is null)
-            return;
-        result.LongitudinalBars++;
-        result.CreatedIds.Add(rebar.Id);
-        FlatRebarHelpers.ApplyLayout(rebar, distribution, set.Count, set.SpacingMm, label, result);
+        FlatRebarHelpers.PlaceSet(doc, set.Description, set.BarTypeId, barTypes, result,
+            (barType, label) => FlatRebarHelpers.CreateBarWithLegs(doc, footing, barType, local, set.BarStartMm, set.BarEndMm,
+                set.ElevationMm, set.StartLegMm, set.EndLegMm, set.Mat == FootingMat.Bottom ? +1 : -1,
+                distribution, label, result),
+            distribution, set.Count, set.SpacingMm);
     }
 }

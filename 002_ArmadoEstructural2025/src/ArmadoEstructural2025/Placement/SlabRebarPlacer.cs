@@ -31,14 +31,6 @@ public static class SlabRebarPlacer
     private static void PlaceBarSet(Document doc, Element slab, SlabBarSet set, SlabGeometry g,
         Dictionary<long, RebarBarType> barTypes, PlacementResult result)
     {
-        var label = string.IsNullOrWhiteSpace(set.Description) ? "Conjunto de barras" : set.Description;
-        var barType = FlatRebarHelpers.GetBarType(doc, set.BarTypeId, barTypes);
-        if (barType is null)
-        {
-            result.Problems.Add($"{label}: no se encontró en el modelo el tipo de barra elegido.");
-            return;
-        }
-
         // Bars along X repeat along Y, and the reverse; (along, z) is the point of the first bar.
         bool alongX = set.Direction == FootingBarDirection.AlongX;
         XYZ distribution = alongX ? g.AxisY : g.AxisX;
@@ -46,16 +38,13 @@ public static class SlabRebarPlacer
             ? (along, z) => g.ToModel(along, set.FirstPositionMm, z)
             : (along, z) => g.ToModel(set.FirstPositionMm, along, z);
         // Bottom mat legs go up, top mat legs go down.
-        var rebar = set.Profile != null
-            ? FlatRebarHelpers.CreateProfileBar(doc, slab, barType, local, set.Profile, set.StartLegMm, set.EndLegMm,
-                set.ElevationMm, distribution, label, result)
-            : FlatRebarHelpers.CreateBarWithLegs(doc, slab, barType, local, set.BarStartMm, set.BarEndMm,
-                set.ElevationMm, set.StartLegMm, set.EndLegMm, set.Mat == FootingMat.Bottom ? +1 : -1,
-                distribution, label, result);
-        if (rebar is null)
-            return;
-        result.LongitudinalBars++;
-        result.CreatedIds.Add(rebar.Id);
-        FlatRebarHelpers.ApplyLayout(rebar, distribution, set.Count, set.SpacingMm, label, result);
+        FlatRebarHelpers.PlaceSet(doc, set.Description, set.BarTypeId, barTypes, result,
+            (barType, label) => set.Profile != null
+                ? FlatRebarHelpers.CreateProfileBar(doc, slab, barType, local, set.Profile, set.StartLegMm, set.EndLegMm,
+                    set.ElevationMm, distribution, label, result)
+                : FlatRebarHelpers.CreateBarWithLegs(doc, slab, barType, local, set.BarStartMm, set.BarEndMm,
+                    set.ElevationMm, set.StartLegMm, set.EndLegMm, set.Mat == FootingMat.Bottom ? +1 : -1,
+                    distribution, label, result),
+            distribution, set.Count, set.SpacingMm);
     }
 }

@@ -49,14 +49,6 @@ public static class WallRebarPlacer
     private static void PlaceBarSet(Document doc, Wall wall, WallBarSet set, WallGeometry g,
         Dictionary<long, RebarBarType> barTypes, PlacementResult result)
     {
-        var label = string.IsNullOrWhiteSpace(set.Description) ? "Conjunto de barras" : set.Description;
-        var barType = FlatRebarHelpers.GetBarType(doc, set.BarTypeId, barTypes);
-        if (barType is null)
-        {
-            result.Problems.Add($"{label}: no se encontró en el modelo el tipo de barra elegido.");
-            return;
-        }
-
         // Vertical and jamb bars run up the wall at depth YMm, their bottom leg across the thickness,
         // and repeat along the wall; the others run along it at their height, legs hanging down, and
         // repeat across the thickness.
@@ -65,16 +57,10 @@ public static class WallRebarPlacer
             ? (along, elevation) => g.ToModel(set.FirstPositionMm, elevation, along)
             : (along, elevation) => g.ToModel(along, set.FirstPositionMm, elevation);
         XYZ distribution = vertical ? g.AxisX : g.AxisY;
-        var rebar = FlatRebarHelpers.CreateBarWithLegs(doc, wall, barType, local, set.StartMm, set.EndMm,
-            vertical ? set.YMm : set.ElevationMm, set.StartLegMm, set.EndLegMm, vertical ? +1 : -1,
-            distribution, label, result);
-        if (rebar is null)
-            return;
-        if (vertical)
-            result.LongitudinalBars++;
-        else
-            result.StirrupSets++;
-        result.CreatedIds.Add(rebar.Id);
-        FlatRebarHelpers.ApplyLayout(rebar, distribution, set.Count, set.SpacingMm, label, result);
+        FlatRebarHelpers.PlaceSet(doc, set.Description, set.BarTypeId, barTypes, result,
+            (barType, label) => FlatRebarHelpers.CreateBarWithLegs(doc, wall, barType, local, set.StartMm, set.EndMm,
+                vertical ? set.YMm : set.ElevationMm, set.StartLegMm, set.EndLegMm, vertical ? +1 : -1,
+                distribution, label, result),
+            distribution, set.Count, set.SpacingMm, vertical);
     }
 }
