@@ -36,6 +36,14 @@ public class App : IExternalApplication
             return Result.Failed;
         }
 
+        if (!AddButton(application, tab, "Vigas", "BeamRebarButton",
+                "Armado\nViga", typeof(BeamRebarCommand),
+                "Coloca las barras superiores, inferiores y de piel, los estribos por zonas y las grapas en vigas de hormigón de la misma sección.",
+                RibbonIcons.BeamLarge, RibbonIcons.BeamSmall))
+        {
+            return Result.Failed;
+        }
+
         if (!AddButton(application, tab, "Zapatas", "FootingRebarButton",
                 "Armado\nZapata", typeof(FootingRebarCommand),
                 "Coloca las parrillas inferior y, opcionalmente, superior con sus patas en zapatas aisladas y corridas.",
