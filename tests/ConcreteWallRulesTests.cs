@@ -49,6 +49,8 @@ public class ConcreteWallRulesTests
         // Class B lap: 1.3 · 640 = 832 → 850; in inches the step is 2 in: 640 → 660.4.
         Assert.Equal(850, DevelopmentLengthCalculator.Compute(BarEndMode.AciLapTension, 16, 25, 420, 40, 100, 0, false).Length);
         Assert.Equal(660.4, DevelopmentLengthCalculator.Compute(BarEndMode.AciTension, 16, 25, 420, 40, 100, 0, true).Length, 6);
+        // Compression: 0.24·420/5·20 = 403.2 → 450.
+        Assert.Equal(450, DevelopmentLengthCalculator.Compute(BarEndMode.AciCompression, 20, 25, 420, 40, 100, 0, false).Length);
         // Compression lap 0.071·420·16 = 477.1, a third more under f'c 21: 636.2 → 650.
         Assert.Equal(650, DevelopmentLengthCalculator.Compute(BarEndMode.AciLapCompression, 16, 18, 420, 40, 100, 0, false).Length);
         // √f'c is capped at 8.3 MPa: 420 / (2.1·8.3) · 16 = 385.5 → 400.

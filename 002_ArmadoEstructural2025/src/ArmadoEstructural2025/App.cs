@@ -36,6 +36,14 @@ public class App : IExternalApplication
             return Result.Failed;
         }
 
+        if (!AddButton(application, tab, "Columnas", "ColumnRebarButton",
+                "Armado\nColumna", typeof(ColumnRebarCommand),
+                "Coloca las barras longitudinales, los estribos por zonas y las grapas en columnas de hormigón rectangulares o circulares, tramo a tramo entre niveles.",
+                RibbonIcons.ColumnLarge, RibbonIcons.ColumnSmall))
+        {
+            return Result.Failed;
+        }
+
         if (!AddButton(application, tab, "Vigas", "BeamRebarButton",
                 "Armado\nViga", typeof(BeamRebarCommand),
                 "Coloca las barras superiores, inferiores y de piel, los estribos por zonas y las grapas en vigas de hormigón de la misma sección.",

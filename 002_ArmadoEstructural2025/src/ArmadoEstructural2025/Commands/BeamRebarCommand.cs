@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Windows.Interop;
 using ArmadoEstructural2025.Placement;
 using ArmadoEstructural2025.UI;
@@ -85,7 +84,8 @@ namespace ArmadoEstructural2025.Commands
                     return Result.Cancelled;
                 }
 
-                if (unusable.Count > 0 && !ConfirmUnusable(usable.Count, unusable))
+                if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay vigas que no se pueden armar", "viga(s)",
+                        "seleccionada(s)", $"las otras {usable.Count} viga(s) de la misma sección", unusable))
                 {
                     return Result.Cancelled;
                 }
@@ -143,39 +143,7 @@ namespace ArmadoEstructural2025.Commands
 
         private static void ShowReport(BeamRebarViewModel viewModel, PlacementResult result)
         {
-            var details = new StringBuilder();
-            details.AppendLine(viewModel.BuildSummary());
-
-            if (result.Problems.Count > 0)
-            {
-                details.AppendLine();
-                details.AppendLine($"Elementos no creados ({result.Problems.Count}):");
-                foreach (string problem in result.Problems.Take(15))
-                {
-                    details.AppendLine("• " + problem);
-                }
-                if (result.Problems.Count > 15)
-                {
-                    details.AppendLine($"• … y {result.Problems.Count - 15} más.");
-                }
-            }
-
-            if (result.RevitWarnings.Count > 0)
-            {
-                details.AppendLine();
-                details.AppendLine("Advertencias de Revit:");
-                foreach (string warning in result.RevitWarnings.Take(10))
-                {
-                    details.AppendLine("• " + warning);
-                }
-            }
-
-            // Revit warnings alone do not mark the result as having issues.
-            bool withIssues = result.Problems.Count > 0;
-
-            var dialog = new TaskDialog(Titulo);
-            dialog.MainInstruction = withIssues ? "Armado creado con incidencias" : "Armado creado";
-            dialog.MainContent =
+            CommandDialogs.ShowReport(
                 $"Vigas armadas: {result.ColumnsReinforced}" +
                 (result.ColumnsSkipped > 0 ? $" (omitidas: {result.ColumnsSkipped})" : string.Empty) +
                 Environment.NewLine +
@@ -183,12 +151,8 @@ namespace ArmadoEstructural2025.Commands
                 Environment.NewLine +
                 $"Conjuntos de estribos: {result.StirrupSets}" +
                 Environment.NewLine +
-                $"Conjuntos de grapas: {result.TieSets}" +
-                Environment.NewLine + Environment.NewLine +
-                "Las barras creadas quedan seleccionadas.";
-            dialog.ExpandedContent = details.ToString();
-            dialog.MainIcon = withIssues ? TaskDialogIcon.TaskDialogIconWarning : TaskDialogIcon.TaskDialogIconInformation;
-            dialog.Show();
+                $"Conjuntos de grapas: {result.TieSets}",
+                viewModel.BuildSummary(), "Avisos", new List<string>(), result);
         }
 
         /// <summary>
@@ -223,27 +187,6 @@ namespace ArmadoEstructural2025.Commands
                 && instance.Category != null
                 && instance.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming
                 && instance.StructuralType == StructuralType.Beam;
-        }
-
-        private static bool ConfirmUnusable(int usableCount, List<string> unusable)
-        {
-            string list = string.Join(Environment.NewLine, unusable.Take(10));
-            if (unusable.Count > 10)
-            {
-                list = list + Environment.NewLine + $"• … y {unusable.Count - 10} más.";
-            }
-
-            var dialog = new TaskDialog(Titulo);
-            dialog.MainInstruction = "Hay vigas que no se pueden armar";
-            dialog.MainContent =
-                $"{unusable.Count} viga(s) seleccionada(s) no se armarán:" +
-                Environment.NewLine + Environment.NewLine +
-                list +
-                Environment.NewLine + Environment.NewLine +
-                $"¿Continuar con las otras {usableCount} viga(s) de la misma sección?";
-            dialog.CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No;
-            dialog.DefaultButton = TaskDialogResult.Yes;
-            return dialog.Show() == TaskDialogResult.Yes;
         }
 
         private static string BeamName(FamilyInstance beam)

@@ -322,9 +322,11 @@ public class ConcreteWallRebarCommand : IExternalCommand
             .ToList();
 
     private static List<LevelMark> ReadLevels(Document doc, Element wall, WallGeometry geometry)
+        => ReadLevels(doc, wall, geometry.Origin.Z, geometry.Origin.Z + geometry.HeightFt);
+
+    /// <summary>Marks of the levels from <paramref name="baseZ"/> to <paramref name="topZ"/> (feet) of a wall or a structural column.</summary>
+    internal static List<LevelMark> ReadLevels(Document doc, Element wall, double baseZ, double topZ)
     {
-        double baseZ = geometry.Origin.Z;
-        double topZ = baseZ + geometry.HeightFt;
         bool column = IsColumn(wall);
 
         // El armado se calcula en cotas reales; en pantalla se muestran en la convención de Revit.

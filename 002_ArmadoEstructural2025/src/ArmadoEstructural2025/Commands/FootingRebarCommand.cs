@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Windows.Interop;
 using ArmadoEstructural2025.Placement;
 using ArmadoEstructural2025.UI;
@@ -90,7 +89,8 @@ namespace ArmadoEstructural2025.Commands
                     return Result.Cancelled;
                 }
 
-                if (unusable.Count > 0 && !ConfirmUnusable(usable.Count, unusable))
+                if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay zapatas que no se pueden armar", "zapata(s)",
+                        "seleccionada(s)", $"las otras {usable.Count} zapata(s)", unusable))
                 {
                     return Result.Cancelled;
                 }
@@ -159,49 +159,12 @@ namespace ArmadoEstructural2025.Commands
 
         private static void ShowReport(FootingRebarViewModel viewModel, PlacementResult result, List<string> notes)
         {
-            var details = new StringBuilder();
-            details.AppendLine(viewModel.BuildSummary());
-            AppendList(details, $"Avisos por zapata ({notes.Count}):", notes, 15);
-            AppendList(details, $"Elementos no creados ({result.Problems.Count}):", result.Problems, 15);
-            AppendList(details, "Advertencias de Revit:", result.RevitWarnings, 10);
-
-            // Revit warnings alone do not mark the result as having issues.
-            bool withIssues = result.Problems.Count > 0 || notes.Count > 0;
-
-            var dialog = new TaskDialog(Titulo);
-            dialog.MainInstruction = withIssues ? "Armado creado con incidencias" : "Armado creado";
-            dialog.MainContent =
+            CommandDialogs.ShowReport(
                 $"Zapatas armadas: {result.ColumnsReinforced}" +
                 (result.ColumnsSkipped > 0 ? $" (omitidas: {result.ColumnsSkipped})" : string.Empty) +
                 Environment.NewLine +
-                $"Conjuntos de barras: {result.LongitudinalBars}" +
-                Environment.NewLine +
-                (notes.Count > 0 ? $"Avisos por zapata: {notes.Count} (ver detalles)" + Environment.NewLine : string.Empty) +
-                Environment.NewLine +
-                "Las barras creadas quedan seleccionadas.";
-            dialog.ExpandedContent = details.ToString();
-            dialog.MainIcon = withIssues ? TaskDialogIcon.TaskDialogIconWarning : TaskDialogIcon.TaskDialogIconInformation;
-            dialog.Show();
-        }
-
-        /// <summary>Adds a headed list, at most <paramref name="max"/> items and a count of the rest.</summary>
-        private static void AppendList(StringBuilder details, string heading, List<string> items, int max)
-        {
-            if (items.Count == 0)
-            {
-                return;
-            }
-
-            details.AppendLine();
-            details.AppendLine(heading);
-            foreach (string item in items.Take(max))
-            {
-                details.AppendLine("• " + item);
-            }
-            if (items.Count > max)
-            {
-                details.AppendLine($"• … y {items.Count - max} más.");
-            }
+                $"Conjuntos de barras: {result.LongitudinalBars}",
+                viewModel.BuildSummary(), "Avisos por zapata", notes, result);
         }
 
         /// <summary>
@@ -233,27 +196,6 @@ namespace ArmadoEstructural2025.Commands
             return (element is FamilyInstance || element is WallFoundation)
                 && element.Category != null
                 && element.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFoundation;
-        }
-
-        private static bool ConfirmUnusable(int usableCount, List<string> unusable)
-        {
-            string list = string.Join(Environment.NewLine, unusable.Take(10));
-            if (unusable.Count > 10)
-            {
-                list = list + Environment.NewLine + $"• … y {unusable.Count - 10} más.";
-            }
-
-            var dialog = new TaskDialog(Titulo);
-            dialog.MainInstruction = "Hay zapatas que no se pueden armar";
-            dialog.MainContent =
-                $"{unusable.Count} zapata(s) seleccionada(s) no se armarán:" +
-                Environment.NewLine + Environment.NewLine +
-                list +
-                Environment.NewLine + Environment.NewLine +
-                $"¿Continuar con las otras {usableCount} zapata(s)?";
-            dialog.CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No;
-            dialog.DefaultButton = TaskDialogResult.Yes;
-            return dialog.Show() == TaskDialogResult.Yes;
         }
 
         private static string FootingName(Document doc, Element footing)

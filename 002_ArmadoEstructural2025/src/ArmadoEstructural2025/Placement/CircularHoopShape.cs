@@ -52,7 +52,7 @@ public static class CircularHoopShape
             return shape.GetRebarShapeDefinition() is RebarShapeDefinitionByArc arc &&
                    arc.Type == RebarShapeDefinitionByArcType.LappedCircle;
         }
-        catch (ApplicationException)
+        catch (Autodesk.Revit.Exceptions.ApplicationException)
         {
             // Formas cuya definición no se puede leer: no valen.
             return false;
