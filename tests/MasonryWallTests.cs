@@ -32,9 +32,12 @@ public class MasonryWallTests
         var vm = new WallRebarViewModel(BarOptions(doc));
         vm.LoadWall("Muro", g.LengthMm, g.ThicknessMm, g.HeightMm, g.Openings);
         var job = new WallJob(wall, vm.BuildPlan(g.LengthMm, g.ThicknessMm, g.HeightMm, g.Openings), "Muro " + wall.Id.Value);
+        doc.PostWarning("Una barra no está completamente dentro de su anfitrión.");
         PlacementResult result = WallRebarPlacer.PlaceMany(doc, new[] { job });
 
         Assert.Empty(result.Problems);
+        // Revit's own warnings are collected for the report instead of being shown by Revit.
+        Assert.Equal(new[] { "Una barra no está completamente dentro de su anfitrión." }, result.RevitWarnings);
         Assert.Equal((1, 0), (result.ColumnsReinforced, result.ColumnsSkipped));
         Assert.Equal(job.Plan.BarSets.Count, result.CreatedIds.Count);
         Assert.Equal(job.Plan.BarSets.Count(s => s.IsVertical), result.LongitudinalBars);

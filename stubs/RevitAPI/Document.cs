@@ -46,7 +46,7 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
 
-        /// <summary>Fixture: a warning Revit would post while the current transaction runs.</summary>
+        /// <summary>Fixture: a warning Revit will post in the next transaction, handed to its preprocessor on commit.</summary>
         public void PostWarning(string text) => PendingWarnings.Add(text);
 
         internal List<string> PendingWarnings { get; } = new List<string>();
@@ -189,7 +189,6 @@ namespace Autodesk.Revit.DB
             if (_status != TransactionStatus.Uninitialized)
                 throw new Exceptions.ApplicationException("The transaction has already been started.");
             _mark = _doc.LogMark;
-            _doc.PendingWarnings.Clear();
             return _status = TransactionStatus.Started;
         }
 
