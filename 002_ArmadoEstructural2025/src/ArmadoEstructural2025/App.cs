@@ -18,70 +18,43 @@ public class App : IExternalApplication
         string tab = "Armado Estructural";
         application.CreateRibbonTab(tab);
 
-        // The first button that fails ends startup as failed, so later panels and the licence
-        // check never run; panels already created stay on the tab.
-        if (!AddButton(application, tab, "Muros de bloques", "WallRebarButton",
-                "Armado\nMuro de bloques", typeof(WallRebarCommand),
+        // One panel and button per command. The first button that fails ends startup as failed, so
+        // later panels and the licence check never run; panels already created stay on the tab.
+        var buttons = new (string Panel, string Id, string Text, System.Type Command, string ToolTip,
+            System.Func<BitmapSource> LargeIcon, System.Func<BitmapSource> SmallIcon)[]
+        {
+            ("Muros de bloques", "WallRebarButton", "Armado\nMuro de bloques", typeof(WallRebarCommand),
                 "Coloca el refuerzo vertical, las filas horizontales, la viga de coronación, los dinteles y los alféizares en muros de bloques.",
-                RibbonIcons.MasonryWallLarge, RibbonIcons.MasonryWallSmall))
-        {
-            return Result.Failed;
-        }
-
-        if (!AddButton(application, tab, "Muros de hormigón", "ConcreteWallRebarButton",
-                "Armado\nMuro de hormigón", typeof(ConcreteWallRebarCommand),
+                RibbonIcons.MasonryWallLarge, RibbonIcons.MasonryWallSmall),
+            ("Muros de hormigón", "ConcreteWallRebarButton", "Armado\nMuro de hormigón", typeof(ConcreteWallRebarCommand),
                 "Coloca los elementos de borde, las mallas del alma, los estribos y las grapas en muros de hormigón y en columnas con forma de muro.",
-                RibbonIcons.ConcreteWallLarge, RibbonIcons.ConcreteWallSmall))
-        {
-            return Result.Failed;
-        }
-
-        if (!AddButton(application, tab, "Columnas", "ColumnRebarButton",
-                "Armado\nColumna", typeof(ColumnRebarCommand),
+                RibbonIcons.ConcreteWallLarge, RibbonIcons.ConcreteWallSmall),
+            ("Columnas", "ColumnRebarButton", "Armado\nColumna", typeof(ColumnRebarCommand),
                 "Coloca las barras longitudinales, los estribos por zonas y las grapas en columnas de hormigón rectangulares o circulares, tramo a tramo entre niveles.",
-                RibbonIcons.ColumnLarge, RibbonIcons.ColumnSmall))
-        {
-            return Result.Failed;
-        }
-
-        if (!AddButton(application, tab, "Vigas", "BeamRebarButton",
-                "Armado\nViga", typeof(BeamRebarCommand),
+                RibbonIcons.ColumnLarge, RibbonIcons.ColumnSmall),
+            ("Vigas", "BeamRebarButton", "Armado\nViga", typeof(BeamRebarCommand),
                 "Coloca las barras superiores, inferiores y de piel, los estribos por zonas y las grapas en vigas de hormigón de la misma sección.",
-                RibbonIcons.BeamLarge, RibbonIcons.BeamSmall))
-        {
-            return Result.Failed;
-        }
-
-        if (!AddButton(application, tab, "Zapatas", "FootingRebarButton",
-                "Armado\nZapata", typeof(FootingRebarCommand),
+                RibbonIcons.BeamLarge, RibbonIcons.BeamSmall),
+            ("Zapatas", "FootingRebarButton", "Armado\nZapata", typeof(FootingRebarCommand),
                 "Coloca las parrillas inferior y, opcionalmente, superior con sus patas en zapatas aisladas y corridas.",
-                RibbonIcons.FootingLarge, RibbonIcons.FootingSmall))
-        {
-            return Result.Failed;
-        }
-
-        if (!AddButton(application, tab, "Losa de cimentación", "SlabRebarButton",
-                "Armado\nLosa de cimentación", typeof(SlabRebarCommand),
+                RibbonIcons.FootingLarge, RibbonIcons.FootingSmall),
+            ("Losa de cimentación", "SlabRebarButton", "Armado\nLosa de cimentación", typeof(SlabRebarCommand),
                 "Coloca las parrillas inferior y superior en losas de cimentación de cualquier contorno, con huecos y empalmes.",
-                RibbonIcons.SlabLarge, RibbonIcons.SlabSmall))
-        {
-            return Result.Failed;
-        }
-
-        if (!AddButton(application, tab, "Losas en una dirección", "OneWaySlabRebarButton",
-                "Losa en\nuna dirección", typeof(OneWaySlabRebarCommand),
+                RibbonIcons.SlabLarge, RibbonIcons.SlabSmall),
+            ("Losas en una dirección", "OneWaySlabRebarButton", "Losa en\nuna dirección", typeof(OneWaySlabRebarCommand),
                 "Arma losas macizas en una dirección apoyadas en vigas o muros: barras principales, repartición, bastones y empalmes.",
-                RibbonIcons.OneWaySlabLarge, RibbonIcons.OneWaySlabSmall))
-        {
-            return Result.Failed;
-        }
-
-        if (!AddButton(application, tab, "Losas en dos direcciones", "TwoWaySlabRebarButton",
-                "Losa en\ndos direcciones", typeof(TwoWaySlabRebarCommand),
+                RibbonIcons.OneWaySlabLarge, RibbonIcons.OneWaySlabSmall),
+            ("Losas en dos direcciones", "TwoWaySlabRebarButton", "Losa en\ndos direcciones", typeof(TwoWaySlabRebarCommand),
                 "Arma losas macizas en dos direcciones apoyadas en vigas o muros: parrillas, bastones, esquinas y empalmes.",
-                RibbonIcons.TwoWaySlabLarge, RibbonIcons.TwoWaySlabSmall))
+                RibbonIcons.TwoWaySlabLarge, RibbonIcons.TwoWaySlabSmall),
+        };
+        foreach (var button in buttons)
         {
-            return Result.Failed;
+            if (!AddButton(application, tab, button.Panel, button.Id, button.Text, button.Command, button.ToolTip,
+                    button.LargeIcon, button.SmallIcon))
+            {
+                return Result.Failed;
+            }
         }
 
         RibbonPanel cuentaPanel = application.CreateRibbonPanel(tab, "Cuenta");
