@@ -31,114 +31,94 @@ namespace ArmadoEstructural2025.Commands
                 return Result.Cancelled;
             }
 
-            UIApplication uiApp = commandData.Application;
-            UIDocument uiDoc = uiApp.ActiveUIDocument;
-            if (uiDoc == null)
+            return CommandDialogs.Run(commandData.Application, ref message, Arm);
+        }
+
+        private static Result Arm(UIApplication uiApp, UIDocument uiDoc)
+        {
+            Document doc = uiDoc.Document;
+            List<FamilyInstance> beams = GetBeams(uiDoc);
+            if (beams.Count == 0)
             {
-                TaskDialog.Show(Titulo, "Abre un proyecto de Revit antes de usar esta herramienta.");
                 return Result.Cancelled;
             }
+
+            // The dialog shows one section, so only beams of the first readable beam's section
+            // are armed; the others are listed.
+            var geometries = new Dictionary<ElementId, BeamGeometry>();
+            var unusable = new List<string>();
+            BeamGeometry reference = null;
+            foreach (FamilyInstance beam in beams)
+            {
+                BeamGeometry geometry = BeamGeometry.TryRead(beam, out string reason);
+                if (geometry != null && reference != null
+                    && (Math.Abs(geometry.WidthMm - reference.WidthMm) > SectionToleranceMm
+                        || Math.Abs(geometry.DepthMm - reference.DepthMm) > SectionToleranceMm))
+                {
+                    reason = $"su sección {Round(geometry.WidthMm)} × {Round(geometry.DepthMm)} mm no es la de la primera viga " +
+                             $"({Round(reference.WidthMm)} × {Round(reference.DepthMm)} mm)";
+                    geometry = null;
+                }
+
+                if (geometry == null)
+                {
+                    unusable.Add($"• Id {beam.Id.Value}: {reason}.");
+                    continue;
+                }
+
+                reference ??= geometry;
+                geometries[beam.Id] = geometry;
+            }
+
+            List<FamilyInstance> usable = beams.Where(b => geometries.ContainsKey(b.Id)).ToList();
+            if (usable.Count == 0)
+            {
+                TaskDialog.Show(Titulo,
+                    "No se puede armar ninguna de las vigas seleccionadas:" + Environment.NewLine + Environment.NewLine +
+                    string.Join(Environment.NewLine, unusable.Take(10)));
+                return Result.Cancelled;
+            }
+
+            if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay vigas que no se pueden armar", "viga(s)",
+                    "seleccionada(s)", $"las otras {usable.Count} viga(s) de la misma sección", unusable))
+            {
+                return Result.Cancelled;
+            }
+
+            FamilyInstance first = usable[0];
+            var viewModel = new BeamRebarViewModel(ConcreteWallRebarCommand.ReadBarTypes(doc));
+            viewModel.LoadBeam(BeamName(first), Round(reference.WidthMm), Round(reference.DepthMm), Round(reference.LengthMm));
+            viewModel.BeamCount = usable.Count;
+            viewModel.TryRestoreLastConfiguration();
+            viewModel.SetConcreteStrengthFromModel(ConcreteWallRebarCommand.ReadConcreteStrength(doc, first));
+
+            var window = new BeamWindow(viewModel);
+            var helper = new WindowInteropHelper(window);
+            helper.Owner = uiApp.MainWindowHandle;
+            if (window.ShowDialog() != true)
+            {
+                return Result.Cancelled;
+            }
+
+            // Every beam gets the same section plan over its own length between faces.
+            List<BeamJob> jobs = usable
+                .Select(b => new BeamJob(b, viewModel.BuildPlan(Round(geometries[b.Id].LengthMm)), $"Viga {b.Id.Value}"))
+                .ToList();
+
+            PlacementResult result = BeamRebarPlacer.PlaceMany(doc, jobs);
 
             try
             {
-                Document doc = uiDoc.Document;
-                List<FamilyInstance> beams = GetBeams(uiDoc);
-                if (beams.Count == 0)
-                {
-                    return Result.Cancelled;
-                }
-
-                // The dialog shows one section, so only beams of the first readable beam's section
-                // are armed; the others are listed.
-                var geometries = new Dictionary<ElementId, BeamGeometry>();
-                var unusable = new List<string>();
-                BeamGeometry reference = null;
-                foreach (FamilyInstance beam in beams)
-                {
-                    BeamGeometry geometry = BeamGeometry.TryRead(beam, out string reason);
-                    if (geometry != null && reference != null
-                        && (Math.Abs(geometry.WidthMm - reference.WidthMm) > SectionToleranceMm
-                            || Math.Abs(geometry.DepthMm - reference.DepthMm) > SectionToleranceMm))
-                    {
-                        reason = $"su sección {Round(geometry.WidthMm)} × {Round(geometry.DepthMm)} mm no es la de la primera viga " +
-                                 $"({Round(reference.WidthMm)} × {Round(reference.DepthMm)} mm)";
-                        geometry = null;
-                    }
-
-                    if (geometry == null)
-                    {
-                        unusable.Add($"• Id {beam.Id.Value}: {reason}.");
-                        continue;
-                    }
-
-                    reference ??= geometry;
-                    geometries[beam.Id] = geometry;
-                }
-
-                List<FamilyInstance> usable = beams.Where(b => geometries.ContainsKey(b.Id)).ToList();
-                if (usable.Count == 0)
-                {
-                    TaskDialog.Show(Titulo,
-                        "No se puede armar ninguna de las vigas seleccionadas:" + Environment.NewLine + Environment.NewLine +
-                        string.Join(Environment.NewLine, unusable.Take(10)));
-                    return Result.Cancelled;
-                }
-
-                if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay vigas que no se pueden armar", "viga(s)",
-                        "seleccionada(s)", $"las otras {usable.Count} viga(s) de la misma sección", unusable))
-                {
-                    return Result.Cancelled;
-                }
-
-                FamilyInstance first = usable[0];
-                var viewModel = new BeamRebarViewModel(ConcreteWallRebarCommand.ReadBarTypes(doc));
-                viewModel.LoadBeam(BeamName(first), Round(reference.WidthMm), Round(reference.DepthMm), Round(reference.LengthMm));
-                viewModel.BeamCount = usable.Count;
-                viewModel.TryRestoreLastConfiguration();
-                viewModel.SetConcreteStrengthFromModel(ConcreteWallRebarCommand.ReadConcreteStrength(doc, first));
-
-                var window = new BeamWindow(viewModel);
-                var helper = new WindowInteropHelper(window);
-                helper.Owner = uiApp.MainWindowHandle;
-                if (window.ShowDialog() != true)
-                {
-                    return Result.Cancelled;
-                }
-
-                // Every beam gets the same section plan over its own length between faces.
-                List<BeamJob> jobs = usable
-                    .Select(b => new BeamJob(b, viewModel.BuildPlan(Round(geometries[b.Id].LengthMm)), $"Viga {b.Id.Value}"))
-                    .ToList();
-
-                PlacementResult result = BeamRebarPlacer.PlaceMany(doc, jobs);
-
-                try
-                {
-                    viewModel.SaveAsLastConfiguration();
-                    uiDoc.Selection.SetElementIds(result.CreatedIds.Where(id => doc.GetElement(id) != null).ToList());
-                    ShowReport(viewModel, result);
-                }
-                catch (Exception)
-                {
-                    // El armado ya está creado; un fallo en el informe no lo invalida.
-                }
-
-                return Result.Succeeded;
+                viewModel.SaveAsLastConfiguration();
+                uiDoc.Selection.SetElementIds(result.CreatedIds.Where(id => doc.GetElement(id) != null).ToList());
+                ShowReport(viewModel, result);
             }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            catch (Exception)
             {
-                return Result.Cancelled;
+                // El armado ya está creado; un fallo en el informe no lo invalida.
             }
-            catch (InvalidOperationException ex)
-            {
-                TaskDialog.Show(Titulo, "No se creó el armado." + Environment.NewLine + Environment.NewLine + ex.Message);
-                return Result.Cancelled;
-            }
-            catch (Exception ex)
-            {
-                message = "Error inesperado al crear el armado: " + ex.Message;
-                return Result.Failed;
-            }
+
+            return Result.Succeeded;
         }
 
         private static void ShowReport(BeamRebarViewModel viewModel, PlacementResult result)

@@ -34,167 +34,147 @@ namespace ArmadoEstructural2025.Commands
                 return Result.Cancelled;
             }
 
-            UIApplication uiApp = commandData.Application;
-            UIDocument uiDoc = uiApp.ActiveUIDocument;
-            if (uiDoc == null)
+            return CommandDialogs.Run(commandData.Application, ref message, Arm);
+        }
+
+        private static Result Arm(UIApplication uiApp, UIDocument uiDoc)
+        {
+            Document doc = uiDoc.Document;
+            List<FamilyInstance> columns = GetColumns(uiDoc);
+            if (columns.Count == 0)
             {
-                TaskDialog.Show(Titulo, "Abre un proyecto de Revit antes de usar esta herramienta.");
                 return Result.Cancelled;
             }
+
+            var geometries = new Dictionary<ElementId, ColumnGeometry>();
+            var unusable = new List<string>();
+            foreach (FamilyInstance column in columns)
+            {
+                if (!RebarHostData.IsValidHost(column))
+                {
+                    unusable.Add($"• Id {column.Id.Value}: no puede alojar armadura (comprueba que su material estructural sea hormigón).");
+                }
+                else if (!ColumnGeometryReader.TryRead(column, out ColumnGeometry geometry, out string reason))
+                {
+                    unusable.Add($"• Id {column.Id.Value}: {reason.TrimEnd('.')}.");
+                }
+                else
+                {
+                    geometries[column.Id] = geometry;
+                }
+            }
+
+            // Circular columns need a lapped-circle hoop shape; without it they are dropped or the
+            // command stops, before the dialog opens.
+            int circularCount = geometries.Values.Count(g => g.IsCircular);
+            if (circularCount > 0 && CircularHoopShape.Find(doc) == null)
+            {
+                int rectangularCount = geometries.Count - circularCount;
+                var missing = new TaskDialog(Titulo)
+                {
+                    MainInstruction = "Falta la forma de aro circular (M_T3)",
+                    MainContent = CircularHoopShape.MissingMessage
+                                  + (rectangularCount > 0 ? "\n\n¿Armar ahora solo las " + rectangularCount + " columna(s) rectangular(es)?" : ""),
+                    MainIcon = TaskDialogIcon.TaskDialogIconWarning,
+                    CommonButtons = rectangularCount > 0 ? TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No : TaskDialogCommonButtons.Close
+                };
+                if (rectangularCount == 0)
+                {
+                    missing.Show();
+                    return Result.Cancelled;
+                }
+
+                if (missing.Show() != TaskDialogResult.Yes)
+                {
+                    return Result.Cancelled;
+                }
+
+                foreach (ElementId id in geometries.Where(p => p.Value.IsCircular).Select(p => p.Key).ToList())
+                {
+                    unusable.Add($"• Id {id.Value}: circular, falta la forma de aro M_T3.");
+                    geometries.Remove(id);
+                }
+            }
+
+            // The dialog shows one section, so only columns of the first usable column's section
+            // are armed; the others are listed.
+            ColumnGeometry reference = columns.Where(c => geometries.ContainsKey(c.Id)).Select(c => geometries[c.Id]).FirstOrDefault();
+            foreach (FamilyInstance column in columns.Where(c => geometries.ContainsKey(c.Id)).ToList())
+            {
+                ColumnGeometry g = geometries[column.Id];
+                if (g.IsCircular != reference.IsCircular
+                    || Math.Abs(ToMm(g.Width) - ToMm(reference.Width)) > SectionToleranceMm
+                    || Math.Abs(ToMm(g.Depth) - ToMm(reference.Depth)) > SectionToleranceMm)
+                {
+                    unusable.Add($"• Id {column.Id.Value}: su sección {SectionText(g)} no es la de la primera columna ({SectionText(reference)}).");
+                    geometries.Remove(column.Id);
+                }
+            }
+
+            List<FamilyInstance> usable = columns.Where(c => geometries.ContainsKey(c.Id)).ToList();
+            if (usable.Count == 0)
+            {
+                TaskDialog.Show(Titulo,
+                    "No se puede armar ninguna de las columnas seleccionadas:" + Environment.NewLine + Environment.NewLine +
+                    string.Join(Environment.NewLine, unusable.Take(10)));
+                return Result.Cancelled;
+            }
+
+            if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay columnas que no se pueden armar", "columna(s)",
+                    "seleccionada(s)", $"las otras {usable.Count} columna(s) de la misma sección", unusable))
+            {
+                return Result.Cancelled;
+            }
+
+            // Each column is armed story by story between the levels it crosses.
+            Dictionary<ElementId, List<LevelMark>> levels = usable.ToDictionary(c => c.Id, c =>
+                ConcreteWallRebarCommand.ReadLevels(doc, c, geometries[c.Id].BaseCenter.Z,
+                    geometries[c.Id].BaseCenter.Z + geometries[c.Id].Height));
+
+            FamilyInstance first = usable[0];
+            var viewModel = new ColumnRebarViewModel(ConcreteWallRebarCommand.ReadBarTypes(doc));
+            // Width runs along the family X, as the placer's section frame does.
+            viewModel.LoadColumn(ColumnName(first), Round(reference.Width), Round(reference.Depth), levels[first.Id], reference.IsCircular);
+            viewModel.ColumnCount = usable.Count;
+            // The saved file depends on the section shape, so it is restored after loading the column.
+            viewModel.TryRestoreLastConfiguration();
+            viewModel.SetConcreteStrengthFromModel(ConcreteWallRebarCommand.ReadConcreteStrength(doc, first));
+
+            var window = new MainWindow(viewModel);
+            var helper = new WindowInteropHelper(window);
+            helper.Owner = uiApp.MainWindowHandle;
+            if (window.ShowDialog() != true)
+            {
+                return Result.Cancelled;
+            }
+
+            List<ColumnJob> jobs = usable
+                .Select(c => new ColumnJob(c, viewModel.BuildPlan(levels[c.Id]), $"Columna {c.Id.Value}"))
+                .ToList();
+
+            PlacementResult result = ColumnRebarPlacer.PlaceMany(doc, jobs);
 
             try
             {
-                Document doc = uiDoc.Document;
-                List<FamilyInstance> columns = GetColumns(uiDoc);
-                if (columns.Count == 0)
-                {
-                    return Result.Cancelled;
-                }
-
-                var geometries = new Dictionary<ElementId, ColumnGeometry>();
-                var unusable = new List<string>();
-                foreach (FamilyInstance column in columns)
-                {
-                    if (!RebarHostData.IsValidHost(column))
-                    {
-                        unusable.Add($"• Id {column.Id.Value}: no puede alojar armadura (comprueba que su material estructural sea hormigón).");
-                    }
-                    else if (!ColumnGeometryReader.TryRead(column, out ColumnGeometry geometry, out string reason))
-                    {
-                        unusable.Add($"• Id {column.Id.Value}: {reason.TrimEnd('.')}.");
-                    }
-                    else
-                    {
-                        geometries[column.Id] = geometry;
-                    }
-                }
-
-                // Circular columns need a lapped-circle hoop shape; without it they are dropped or the
-                // command stops, before the dialog opens.
-                int circularCount = geometries.Values.Count(g => g.IsCircular);
-                if (circularCount > 0 && CircularHoopShape.Find(doc) == null)
-                {
-                    int rectangularCount = geometries.Count - circularCount;
-                    var missing = new TaskDialog(Titulo)
-                    {
-                        MainInstruction = "Falta la forma de aro circular (M_T3)",
-                        MainContent = CircularHoopShape.MissingMessage
-                                      + (rectangularCount > 0 ? "\n\n¿Armar ahora solo las " + rectangularCount + " columna(s) rectangular(es)?" : ""),
-                        MainIcon = TaskDialogIcon.TaskDialogIconWarning,
-                        CommonButtons = rectangularCount > 0 ? TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No : TaskDialogCommonButtons.Close
-                    };
-                    if (rectangularCount == 0)
-                    {
-                        missing.Show();
-                        return Result.Cancelled;
-                    }
-
-                    if (missing.Show() != TaskDialogResult.Yes)
-                    {
-                        return Result.Cancelled;
-                    }
-
-                    foreach (ElementId id in geometries.Where(p => p.Value.IsCircular).Select(p => p.Key).ToList())
-                    {
-                        unusable.Add($"• Id {id.Value}: circular, falta la forma de aro M_T3.");
-                        geometries.Remove(id);
-                    }
-                }
-
-                // The dialog shows one section, so only columns of the first usable column's section
-                // are armed; the others are listed.
-                ColumnGeometry reference = columns.Where(c => geometries.ContainsKey(c.Id)).Select(c => geometries[c.Id]).FirstOrDefault();
-                foreach (FamilyInstance column in columns.Where(c => geometries.ContainsKey(c.Id)).ToList())
-                {
-                    ColumnGeometry g = geometries[column.Id];
-                    if (g.IsCircular != reference.IsCircular
-                        || Math.Abs(ToMm(g.Width) - ToMm(reference.Width)) > SectionToleranceMm
-                        || Math.Abs(ToMm(g.Depth) - ToMm(reference.Depth)) > SectionToleranceMm)
-                    {
-                        unusable.Add($"• Id {column.Id.Value}: su sección {SectionText(g)} no es la de la primera columna ({SectionText(reference)}).");
-                        geometries.Remove(column.Id);
-                    }
-                }
-
-                List<FamilyInstance> usable = columns.Where(c => geometries.ContainsKey(c.Id)).ToList();
-                if (usable.Count == 0)
-                {
-                    TaskDialog.Show(Titulo,
-                        "No se puede armar ninguna de las columnas seleccionadas:" + Environment.NewLine + Environment.NewLine +
-                        string.Join(Environment.NewLine, unusable.Take(10)));
-                    return Result.Cancelled;
-                }
-
-                if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay columnas que no se pueden armar", "columna(s)",
-                        "seleccionada(s)", $"las otras {usable.Count} columna(s) de la misma sección", unusable))
-                {
-                    return Result.Cancelled;
-                }
-
-                // Each column is armed story by story between the levels it crosses.
-                Dictionary<ElementId, List<LevelMark>> levels = usable.ToDictionary(c => c.Id, c =>
-                    ConcreteWallRebarCommand.ReadLevels(doc, c, geometries[c.Id].BaseCenter.Z,
-                        geometries[c.Id].BaseCenter.Z + geometries[c.Id].Height));
-
-                FamilyInstance first = usable[0];
-                var viewModel = new ColumnRebarViewModel(ConcreteWallRebarCommand.ReadBarTypes(doc));
-                // Width runs along the family X, as the placer's section frame does.
-                viewModel.LoadColumn(ColumnName(first), Round(reference.Width), Round(reference.Depth), levels[first.Id], reference.IsCircular);
-                viewModel.ColumnCount = usable.Count;
-                // The saved file depends on the section shape, so it is restored after loading the column.
-                viewModel.TryRestoreLastConfiguration();
-                viewModel.SetConcreteStrengthFromModel(ConcreteWallRebarCommand.ReadConcreteStrength(doc, first));
-
-                var window = new MainWindow(viewModel);
-                var helper = new WindowInteropHelper(window);
-                helper.Owner = uiApp.MainWindowHandle;
-                if (window.ShowDialog() != true)
-                {
-                    return Result.Cancelled;
-                }
-
-                List<ColumnJob> jobs = usable
-                    .Select(c => new ColumnJob(c, viewModel.BuildPlan(levels[c.Id]), $"Columna {c.Id.Value}"))
-                    .ToList();
-
-                PlacementResult result = ColumnRebarPlacer.PlaceMany(doc, jobs);
-
-                try
-                {
-                    viewModel.SaveAsLastConfiguration();
-                    uiDoc.Selection.SetElementIds(result.CreatedIds.Where(id => doc.GetElement(id) != null).ToList());
-                    CommandDialogs.ShowReport(
-                        $"Columnas armadas: {result.ColumnsReinforced}" +
-                        (result.ColumnsSkipped > 0 ? $" (omitidas: {result.ColumnsSkipped})" : string.Empty) +
-                        Environment.NewLine +
-                        $"Barras longitudinales: {result.LongitudinalBars}" +
-                        Environment.NewLine +
-                        $"Conjuntos de estribos: {result.StirrupSets}" +
-                        Environment.NewLine +
-                        $"Conjuntos de grapas: {result.TieSets}",
-                        viewModel.BuildSummary(), "Avisos", new List<string>(), result);
-                }
-                catch (Exception)
-                {
-                    // El armado ya está creado; un fallo en el informe no lo invalida.
-                }
-
-                return Result.Succeeded;
+                viewModel.SaveAsLastConfiguration();
+                uiDoc.Selection.SetElementIds(result.CreatedIds.Where(id => doc.GetElement(id) != null).ToList());
+                CommandDialogs.ShowReport(
+                    $"Columnas armadas: {result.ColumnsReinforced}" +
+                    (result.ColumnsSkipped > 0 ? $" (omitidas: {result.ColumnsSkipped})" : string.Empty) +
+                    Environment.NewLine +
+                    $"Barras longitudinales: {result.LongitudinalBars}" +
+                    Environment.NewLine +
+                    $"Conjuntos de estribos: {result.StirrupSets}" +
+                    Environment.NewLine +
+                    $"Conjuntos de grapas: {result.TieSets}",
+                    viewModel.BuildSummary(), "Avisos", new List<string>(), result);
             }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            catch (Exception)
             {
-                return Result.Cancelled;
+                // El armado ya está creado; un fallo en el informe no lo invalida.
             }
-            catch (InvalidOperationException ex)
-            {
-                TaskDialog.Show(Titulo, "No se creó el armado." + Environment.NewLine + Environment.NewLine + ex.Message);
-                return Result.Cancelled;
-            }
-            catch (Exception ex)
-            {
-                message = "Error inesperado al crear el armado: " + ex.Message;
-                return Result.Failed;
-            }
+
+            return Result.Succeeded;
         }
 
         /// <summary>

@@ -30,131 +30,111 @@ namespace ArmadoEstructural2025.Commands
                 return Result.Cancelled;
             }
 
-            UIApplication uiApp = commandData.Application;
-            UIDocument uiDoc = uiApp.ActiveUIDocument;
-            if (uiDoc == null)
+            return CommandDialogs.Run(commandData.Application, ref message, Arm);
+        }
+
+        private static Result Arm(UIApplication uiApp, UIDocument uiDoc)
+        {
+            Document doc = uiDoc.Document;
+            List<Element> footings = GetFootings(uiDoc);
+            if (footings.Count == 0)
             {
-                TaskDialog.Show(Titulo, "Abre un proyecto de Revit antes de usar esta herramienta.");
                 return Result.Cancelled;
             }
+
+            // The dialog takes one kind of footing, so a run arms the kind of the first usable
+            // footing and lists the others.
+            var geometries = new Dictionary<ElementId, FootingGeometry>();
+            var unusable = new List<string>();
+            FootingKind? kind = null;
+            foreach (Element footing in footings)
+            {
+                FootingKind footingKind = footing is WallFoundation ? FootingKind.Wall : FootingKind.Isolated;
+                string reason = null;
+                if (!RebarHostData.IsValidHost(footing))
+                {
+                    reason = "no puede alojar armadura (comprueba que sea estructural y que su material estructural sea hormigón)";
+                }
+                else if (!FootingGeometryReader.TryRead(footing, out FootingGeometry geometry, out string problem))
+                {
+                    reason = problem.TrimEnd('.');
+                }
+                else if (kind != null && kind != footingKind)
+                {
+                    reason = $"es una zapata {(footingKind == FootingKind.Wall ? "corrida" : "aislada")}; cada vez se arma un solo tipo de zapata";
+                }
+                else
+                {
+                    kind = footingKind;
+                    geometries[footing.Id] = geometry;
+                }
+
+                if (reason != null)
+                {
+                    unusable.Add($"• Id {footing.Id.Value}: {reason}.");
+                }
+            }
+
+            List<Element> usable = footings.Where(f => geometries.ContainsKey(f.Id)).ToList();
+            if (usable.Count == 0)
+            {
+                TaskDialog.Show(Titulo,
+                    "No se puede armar ninguna de las zapatas seleccionadas:" + Environment.NewLine + Environment.NewLine +
+                    string.Join(Environment.NewLine, unusable.Take(10)));
+                return Result.Cancelled;
+            }
+
+            if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay zapatas que no se pueden armar", "zapata(s)",
+                    "seleccionada(s)", $"las otras {usable.Count} zapata(s)", unusable))
+            {
+                return Result.Cancelled;
+            }
+
+            // L runs along the long axis (along the wall for a wall footing), B across it.
+            Element first = usable[0];
+            FootingGeometry firstGeometry = geometries[first.Id];
+            var viewModel = new FootingRebarViewModel(ConcreteWallRebarCommand.ReadBarTypes(doc));
+            viewModel.LoadFooting(kind.Value, FootingName(doc, first), Round(firstGeometry.LengthLong),
+                Round(firstGeometry.LengthShort), Round(firstGeometry.Height));
+            viewModel.FootingCount = usable.Count;
+            // The saved file depends on the kind, so it is restored after loading the footing.
+            viewModel.TryRestoreLastConfiguration();
+
+            var window = new FootingWindow(viewModel);
+            var helper = new WindowInteropHelper(window);
+            helper.Owner = uiApp.MainWindowHandle;
+            if (window.ShowDialog() != true)
+            {
+                return Result.Cancelled;
+            }
+
+            // Each footing gets a plan for its own size, with the settings of the dialog.
+            List<FootingJob> jobs = usable
+                .Select(f =>
+                {
+                    FootingGeometry g = geometries[f.Id];
+                    return new FootingJob(f, viewModel.BuildPlan(Round(g.LengthLong), Round(g.LengthShort), Round(g.Height)), $"Zapata {f.Id.Value}");
+                })
+                .ToList();
+
+            PlacementResult result = FootingRebarPlacer.PlaceMany(doc, jobs);
 
             try
             {
-                Document doc = uiDoc.Document;
-                List<Element> footings = GetFootings(uiDoc);
-                if (footings.Count == 0)
-                {
-                    return Result.Cancelled;
-                }
+                viewModel.SaveAsLastConfiguration();
+                uiDoc.Selection.SetElementIds(result.CreatedIds.Where(id => doc.GetElement(id) != null).ToList());
 
-                // The dialog takes one kind of footing, so a run arms the kind of the first usable
-                // footing and lists the others.
-                var geometries = new Dictionary<ElementId, FootingGeometry>();
-                var unusable = new List<string>();
-                FootingKind? kind = null;
-                foreach (Element footing in footings)
-                {
-                    FootingKind footingKind = footing is WallFoundation ? FootingKind.Wall : FootingKind.Isolated;
-                    string reason = null;
-                    if (!RebarHostData.IsValidHost(footing))
-                    {
-                        reason = "no puede alojar armadura (comprueba que sea estructural y que su material estructural sea hormigón)";
-                    }
-                    else if (!FootingGeometryReader.TryRead(footing, out FootingGeometry geometry, out string problem))
-                    {
-                        reason = problem.TrimEnd('.');
-                    }
-                    else if (kind != null && kind != footingKind)
-                    {
-                        reason = $"es una zapata {(footingKind == FootingKind.Wall ? "corrida" : "aislada")}; cada vez se arma un solo tipo de zapata";
-                    }
-                    else
-                    {
-                        kind = footingKind;
-                        geometries[footing.Id] = geometry;
-                    }
-
-                    if (reason != null)
-                    {
-                        unusable.Add($"• Id {footing.Id.Value}: {reason}.");
-                    }
-                }
-
-                List<Element> usable = footings.Where(f => geometries.ContainsKey(f.Id)).ToList();
-                if (usable.Count == 0)
-                {
-                    TaskDialog.Show(Titulo,
-                        "No se puede armar ninguna de las zapatas seleccionadas:" + Environment.NewLine + Environment.NewLine +
-                        string.Join(Environment.NewLine, unusable.Take(10)));
-                    return Result.Cancelled;
-                }
-
-                if (unusable.Count > 0 && !CommandDialogs.ConfirmUnusable("Hay zapatas que no se pueden armar", "zapata(s)",
-                        "seleccionada(s)", $"las otras {usable.Count} zapata(s)", unusable))
-                {
-                    return Result.Cancelled;
-                }
-
-                // L runs along the long axis (along the wall for a wall footing), B across it.
-                Element first = usable[0];
-                FootingGeometry firstGeometry = geometries[first.Id];
-                var viewModel = new FootingRebarViewModel(ConcreteWallRebarCommand.ReadBarTypes(doc));
-                viewModel.LoadFooting(kind.Value, FootingName(doc, first), Round(firstGeometry.LengthLong),
-                    Round(firstGeometry.LengthShort), Round(firstGeometry.Height));
-                viewModel.FootingCount = usable.Count;
-                // The saved file depends on the kind, so it is restored after loading the footing.
-                viewModel.TryRestoreLastConfiguration();
-
-                var window = new FootingWindow(viewModel);
-                var helper = new WindowInteropHelper(window);
-                helper.Owner = uiApp.MainWindowHandle;
-                if (window.ShowDialog() != true)
-                {
-                    return Result.Cancelled;
-                }
-
-                // Each footing gets a plan for its own size, with the settings of the dialog.
-                List<FootingJob> jobs = usable
-                    .Select(f =>
-                    {
-                        FootingGeometry g = geometries[f.Id];
-                        return new FootingJob(f, viewModel.BuildPlan(Round(g.LengthLong), Round(g.LengthShort), Round(g.Height)), $"Zapata {f.Id.Value}");
-                    })
+                List<string> notes = jobs
+                    .SelectMany(j => j.Plan.Notes.Select(n => jobs.Count > 1 ? j.Label + ": " + n : n))
                     .ToList();
-
-                PlacementResult result = FootingRebarPlacer.PlaceMany(doc, jobs);
-
-                try
-                {
-                    viewModel.SaveAsLastConfiguration();
-                    uiDoc.Selection.SetElementIds(result.CreatedIds.Where(id => doc.GetElement(id) != null).ToList());
-
-                    List<string> notes = jobs
-                        .SelectMany(j => j.Plan.Notes.Select(n => jobs.Count > 1 ? j.Label + ": " + n : n))
-                        .ToList();
-                    ShowReport(viewModel, result, notes);
-                }
-                catch (Exception)
-                {
-                    // El armado ya está creado; un fallo en el informe no lo invalida.
-                }
-
-                return Result.Succeeded;
+                ShowReport(viewModel, result, notes);
             }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            catch (Exception)
             {
-                return Result.Cancelled;
+                // El armado ya está creado; un fallo en el informe no lo invalida.
             }
-            catch (InvalidOperationException ex)
-            {
-                TaskDialog.Show(Titulo, "No se creó el armado." + Environment.NewLine + Environment.NewLine + ex.Message);
-                return Result.Cancelled;
-            }
-            catch (Exception ex)
-            {
-                message = "Error inesperado al crear el armado: " + ex.Message;
-                return Result.Failed;
-            }
+
+            return Result.Succeeded;
         }
 
         private static void ShowReport(FootingRebarViewModel viewModel, PlacementResult result, List<string> notes)
