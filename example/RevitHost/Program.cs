@@ -18,10 +18,11 @@ foreach (XElement addIn in XDocument.Load(Path.Combine(folder, "RevitRebar2025.a
         continue;
     }
 
+    string className = (string)addIn.Element("FullClassName")!;
     Assembly assembly = Assembly.LoadFrom(Path.Combine(folder, (string)addIn.Element("Assembly")!));
-    var app = (IExternalApplication)assembly.CreateInstance((string)addIn.Element("FullClassName")!)!;
+    var app = (IExternalApplication)assembly.CreateInstance(className)!;
     apps.Add(app);
-    Console.WriteLine($"{addIn.Element("FullClassName")!.Value}.OnStartup: {app.OnStartup(ribbon)}");
+    Console.WriteLine($"{className}.OnStartup: {app.OnStartup(ribbon)}");
 }
 
 foreach (RibbonPanel panel in ribbon.Panels)
