@@ -143,7 +143,7 @@ public class ColumnRebarViewModel : ObservableObject
             }
             UserSettings.Set("diametro", value.Key);
             UpdateOptionLabels();
-            RaisePreviewChanged();
+            OnBarTypesChanged();
         }
     }
 

@@ -301,9 +301,9 @@ namespace ArmadoEstructural2025.ViewModels
         public double BoundaryLength
         {
             get => _boundaryLength;
-            // Width is an alias that the preview reads, so it is notified together with
-            // BoundaryLength.
-            private set { if (SetAndRefresh(ref _boundaryLength, value)) OnPropertyChanged(nameof(Width)); }
+            // Width is an alias that the preview reads, and BoundarySectionText shows it, so both
+            // are notified together with BoundaryLength.
+            private set { if (SetAndRefresh(ref _boundaryLength, value)) { OnPropertyChanged(nameof(Width)); OnPropertyChanged(nameof(BoundarySectionText)); } }
         }
 
         /// <summary>Largo del elemento de borde con unidad; también se puede escribir un valor.</summary>

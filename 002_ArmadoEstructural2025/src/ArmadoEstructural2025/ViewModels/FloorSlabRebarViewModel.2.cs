@@ -327,6 +327,14 @@ namespace ArmadoEstructural2025.ViewModels
             // Secondary bars get camellas only in a traditional two-way slab; one-way distribution
             // steel stays straight.
             BottomMat.Secondary.Shape = IsTraditional && IsTwoWay ? bentUp : straight;
+            RefreshBentUpCoverage();
+        }
+
+        /// <summary>
+        /// The top rows' coverage and both HasCamellas follow the bottom rows' shapes.
+        /// </summary>
+        internal void RefreshBentUpCoverage()
+        {
             foreach (var top in TopMat.Configs)
                 top.RefreshTexts();
 

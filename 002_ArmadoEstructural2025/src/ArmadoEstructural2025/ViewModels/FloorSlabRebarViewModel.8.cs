@@ -387,6 +387,7 @@ namespace ArmadoEstructural2025.ViewModels
                 OnPropertyChanged(nameof(IsBentUp));
                 OnPropertyChanged(nameof(ShapeDescription));
                 Changed();
+                if (IsBottom) _owner.RefreshBentUpCoverage();
             }
         }
 
