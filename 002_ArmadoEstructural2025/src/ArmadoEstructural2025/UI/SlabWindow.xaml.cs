@@ -474,6 +474,6 @@ public partial class SlabWindow : Window
         if (Keyboard.FocusedElement is ComboBoxItem || (Keyboard.FocusedElement as ComboBox)?.IsDropDownOpen == true)
             return;
         e.Handled = true;
-        DialogResult = false;
+        Ok_Click(sender, e);
     }
 }
