@@ -439,12 +439,12 @@ namespace ArmadoEstructural2025.UI
             }
 
             // Franja superior para la leyenda, una fila por capa.
-            int capacionRows = 0;
+            int legendRows = 0;
             var mats = barSets.Select(s => s.Mat).Distinct().Count();
             // The top band holds one legend row per distinct mat, and at least one row even when
             // there are no bars.
-            capacionRows = System.Math.Max(1, mats);
-            double topPad = 20 + capacionRows * 16;
+            legendRows = System.Math.Max(1, mats);
+            double topPad = 20 + legendRows * 16;
             double availWidth = width - 20.0 - 70.0;
             double availHeight = height - topPad - 36.0;
             if (availWidth < 40.0 || availHeight < 40.0)
