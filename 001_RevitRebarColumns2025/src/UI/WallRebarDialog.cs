@@ -58,7 +58,7 @@ namespace RevitRebarColumns2025.UI
             new LengthUnit("mm", 1.0),
             new LengthUnit("cm", 10.0),
             new LengthUnit("m", 1000.0),
-            new LengthUnit("in", 25.4),
+            new LengthUnit("in", MmPerInch),
         };
 
         /// <summary>

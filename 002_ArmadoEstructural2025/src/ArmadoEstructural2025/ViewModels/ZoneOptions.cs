@@ -201,19 +201,18 @@ public static class StirrupLayoutCalculator
                 $"s central = mín(16db = {F(16.0 * dbLong)}, 48dbe = {F(48.0 * dbTie)}, b = {F(bb)}) = {F(centralSpacing)} mm");
         }
 
-        // In inch mode the step is 1/4 in (6.35 mm) and the pitch is 2 in (50.8 mm). This step
-        // must match SpacingStep.
-        var step = inches ? 0.25 * 25.4 : 5.0;
+        // In inch mode the step is 1/4 in (6.35 mm) and the pitch is 2 in (50.8 mm).
+        var step = SpacingStep(inches);
         var pitch = inches ? 2.0 * 25.4 : 50.0;
 
         // Las separaciones se redondean hacia abajo (p. ej. so = 112,5 → 110); lo, hacia arriba.
-        var soRounded = System.Math.Max(step, System.Math.Floor((confinedSpacing / step) + 1e-6) * step);
-        // Max(step, …) keeps a spacing from rounding to zero; so = 3 becomes 5. The +1e-6 stops an
+        var soRounded = System.Math.Max(step, System.Math.Floor((confinedSpacing / step) + Eps) * step);
+        // Max(step, …) keeps a spacing from rounding to zero; so = 3 becomes 5. The +Eps stops an
         // exact 110 from flooring to 105 because of float error.
-        var cRounded = System.Math.Max(step, System.Math.Floor((centralSpacing / step) + 1e-6) * step);
-        // lo rounds up to the pitch, so 450 stays 450 and 460 becomes 500. The −1e-6 stops
+        var cRounded = System.Math.Max(step, System.Math.Floor((centralSpacing / step) + Eps) * step);
+        // lo rounds up to the pitch, so 450 stays 450 and 460 becomes 500. The −Eps stops
         // 450.0000001 from jumping to 500.
-        var loRounded = System.Math.Ceiling((loLimit / pitch) - 1e-6) * pitch;
+        var loRounded = System.Math.Ceiling((loLimit / pitch) - Eps) * pitch;
         // The first stirrup is never farther from the face than so/2; with so = 110 the cap is 55.
         var first = System.Math.Min(firstOffset, soRounded / 2.0);
 
@@ -326,9 +325,9 @@ public static class StirrupLayoutCalculator
         var sp = span / n;
 
         // Separación redondeada hacia abajo al paso; el sobrante se reparte a ambos lados.
-        if (step > 0.0 && System.Math.Floor((sp / step) + 1e-6) * step >= step)
+        if (step > 0.0 && System.Math.Floor((sp / step) + Eps) * step >= step)
         {
-            sp = System.Math.Floor((sp / step) + 1e-6) * step;
+            sp = System.Math.Floor((sp / step) + Eps) * step;
         }
 
         // Stirrups are added until each end margin is no more than s. For example, span = 1000, s
