@@ -7,7 +7,7 @@ namespace RevitRebarColumns2025.Models
     /// </summary>
     public class FootingGeometry
     {
-        /// <summary>Esquina (min en planta, cara superior) en coordenadas de proyecto.</summary>
+        /// <summary>Centro en planta, a la altura de la cara inferior, en coordenadas de proyecto.</summary>
         public XYZ Origin { get; set; }
         /// <summary>Eje X local de la zapata, unitario.</summary>
         public XYZ AxisLong { get; set; }
@@ -21,7 +21,7 @@ namespace RevitRebarColumns2025.Models
         public double Height { get; set; }
 
         /// <summary>Punto en coordenadas locales: <c>along</c> sobre X local,
-        /// <c>across</c> sobre Y local, <c>z</c> altura absoluta.</summary>
+        /// <c>across</c> sobre Y local, <c>z</c> altura sobre la cara inferior.</summary>
         public XYZ Point(double along, double across, double z)
         {
             // Origin and z add together, so z is added to the origin's height rather than
